@@ -1,0 +1,6 @@
+namespace FenvaNo.Services;
+
+
+public sealed class LogCat
+{
+}

@@ -1,0 +1,11 @@
+namespace Norvinia.Diagnostics {
+    public interface IContextAwareTraceListener
+    {
+        void WriteLE(LogEntry le);
+        void WriteLineLE(LogEntry le);
+    }
+}
+
+namespace Norvinia.Configuration {
+    public delegate void InfoHandler(string data);
+}

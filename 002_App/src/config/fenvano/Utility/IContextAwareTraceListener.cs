@@ -1,0 +1,9 @@
+namespace Norvinia.Diagnostics
+{
+    public interface IContextAwareTraceListener
+    {
+        void WriteLE(LogEntry le);
+
+        void WriteLineLE(LogEntry le);
+    }
+}

@@ -1,0 +1,11 @@
+namespace Norvinia.Conversions {
+
+  public enum DataEncoding {
+    BinASCHEX,
+    Raw,
+    TextASC,
+    TextUTF8,
+    HybridTextSingleQuote,
+    HybridTextDoubleQuote
+  }
+}

@@ -1,0 +1,7 @@
+using System;
+
+namespace Norvinia.DateAndTime {
+
+  public delegate void ElapsedEventHandler(Object obj, ElapsedEventArgs args);
+
+}

@@ -1,0 +1,7 @@
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+using FenvaNo.Services;
+
+namespace ElteRex.Services;
+
+public delegate Task VerbApiDelegate([AsParameters] ApiContext ctx);
