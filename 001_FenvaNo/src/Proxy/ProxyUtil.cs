@@ -3,8 +3,6 @@ using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.Extensions.Options;
 using FenvaNo.Config;
 using FenvaNo.Info;
-using FenvaNo.Logger;
-using FenvaNo.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,5 @@
 using ControllerApi.Proxy;
 using FenvaNo.Config;
-using FenvaNo.Enums;
 using FenvaNo.Services;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;

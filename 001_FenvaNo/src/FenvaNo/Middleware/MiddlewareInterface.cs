@@ -1,4 +1,3 @@
-using Netco.Utils;
 using FenvaNo.Info;
 using Serilog;
 
@@ -14,7 +13,7 @@ public static class MiddlewareInterface
     {
         app.Use(async (ctx,  next) =>
         {
-            ctx.Items[nameof(Request.IsAuthenticated)] = false;
+            ctx.Items["IsAuthenticated"] = false;
             ctx.Items[nameof(AppInfo.IchRequestCounter)] = AppInfo.IchRequestCounter;
             ctx.Items["IP"] =
                 ctx.Request.Headers.TryGetValue("IP", out var ip)

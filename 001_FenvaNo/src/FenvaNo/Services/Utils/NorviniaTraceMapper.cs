@@ -40,31 +40,31 @@ public static class NorviniaTraceMapper
                 switch (traceType)
                 {
                     case 0:
-                        Log.Fatal("Norvinia Fatal " + header, message);
+                        Log.Fatal("Norvinia Fatal " + header + " {Message}", message);
                         break;
                     case 1:
-                        Log.Error("Norvinia Error " + header, message);
+                        Log.Error("Norvinia Error " + header + " {Message}", message);
                         break;
                     case 2:
-                        Log.Warning("Norvinia Warning " + header, message);
+                        Log.Warning("Norvinia Warning " + header + " {Message}", message);
                         break;
                     case 3:
-                        Log.Information("Norvinia Log " + header, message);
+                        Log.Information("Norvinia Log " + header + " {Message}", message);
                         break;
                     case 4:
-                        Log.Information("Norvinia Info " + header, message);
+                        Log.Information("Norvinia Info " + header + " {Message}", message);
                         break;
                     case 5:
-                        Log.Debug("Norvinia Debug " + header, message);
+                        Log.Debug("Norvinia Debug " + header + " {Message}", message);
                         break;
                     case 6:
-                        Log.Information("Norvinia ERROR3 " + header, message);
+                        Log.Information("Norvinia ERROR3 " + header + " {Message}", message);
                         break;
                     case 7:
-                        Log.Information("Norvinia ERROR4 " + header, message);
+                        Log.Information("Norvinia ERROR4 " + header + " {Message}", message);
                         break;
                     case 8:
-                        Log.Information("Norvinia USR1 " + header, message);
+                        Log.Information("Norvinia USR1 " + header + " {Message}", message);
                         break;
                 }
             });

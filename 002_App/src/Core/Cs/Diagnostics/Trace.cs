@@ -787,5 +787,29 @@ namespace Norvinia.Diagnostics
 		// Below this line - some additional functionalities to external classes that wrap the bare-minimum functionality in Trace, but in old, previous form too.
 		public static DepratecatedTraceCompatibilityAdapter Listeners {get {return _deprecatedAdapter;}} // Compatibility with System.Diagnostics.Trace
 
+		// Traces with a source name: they pass the filter callback, reach the semantic monitor (the host's own logger) and are written as "[source] text".
+		public delegate bool TraceFilterCb(int category, int level, double elapsed, DateTime timestamp, string source, ref string text);
+		public delegate void SemanticTraceMonitorCb(string source, int traceType, string message);
+		static TraceFilterCb _filterCb=null;
+		static SemanticTraceMonitorCb _semanticMonitorCb=null;
+		public static void SetTraceFilterCb(TraceFilterCb cb) { _filterCb=cb; }
+		public static void SetSemanticTraceMonitor(SemanticTraceMonitorCb cb) { _semanticMonitorCb=cb; }
+		public static string GetTraceTypeSymbol(int traceType) { return LogSymbols[traceType]; }
+		public static void Info(string source, string text) { WriteSource(Type.Info, source, text); }
+		public static void Error(string source, string text) { WriteSource(Type.Error, source, text); }
+		public static void Warning(string source, string text) { WriteSource(Type.Warn, source, text); }
+		public static void Debug(string source, string text) { WriteSource(Type.Debug, source, text); }
+		public static void Msg(string source, string text) { WriteSource(Type.Msg, source, text); }
+		static void WriteSource(Type type, string source, string text)
+		{
+			if(!_enabled)
+				return;
+			if(_filterCb!=null && !_filterCb((int)type, _lineCount, DateTime.Now.Subtract(_dtLastWrite).TotalMilliseconds, DateTime.Now, source, ref text))
+				return;
+			if(_semanticMonitorCb!=null)
+				_semanticMonitorCb(source, (int)type, text);
+			WriteLine(type, "["+source+"] "+text);
+		}
+
     }
 }
