@@ -168,7 +168,7 @@ internal class Program
             context.Items["Department"]     = context.Request.Query.TryGetValue("Department",  out var department) ? department.ToString() : "";
 
             Console.WriteLine(
-                $"[{DateTimeOffset.UtcNow:dd/MM/yyyy hh:mm:ss zzz}] " +
+                $"[{DateTimeOffset.UtcNow:dd/MM/yyyy HH:mm:ss zzz}] " +
                 $"{context.Request.Method} " +
                 $"{context.Request.Path}{context.Request.QueryString} " +
                 $"{context.Connection.RemoteIpAddress}"
@@ -188,7 +188,7 @@ internal class Program
         app.MapPost("/api/decrypt_saxd", ElteRex.Services.DecryptSaxd.API);
         app.MapPost("/api/decrypt_conf_file", ElteRex.Services.DecryptCsf.API);
         app.MapPost("/api/state", ElteRex.Services.SessionState.API);
-        app.MapGet("/api/get_obj", ElteRex.Services.DemoGetItem.API);
+        app.MapGet("/api/get_obj/{Demo?}", ElteRex.Services.DemoGetItem.API);
         app.MapPost("/api/post_obj", async (HttpRequest request) =>
         {
             using var reader = new StreamReader(request.Body);

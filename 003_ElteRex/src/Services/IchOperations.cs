@@ -12,12 +12,9 @@ namespace ElteRex.Services
     using Microsoft.AspNetCore.Http;
     using Microsoft.AspNetCore.Mvc;
     using ElteRex.Proxy;
-    using ElteRex.Config;
     using ElteRex.HashCalc;
     using ElteRex.IchMessages;
-    using FenvaNo.Services.Auth;
     using FenvaNo.Services;
-    using FenvaNo.Logger;
 
     /// <summary>
     /// Make any hash operation

@@ -1,5 +1,6 @@
 using FenvaNo.IchProtocol;
 using Norvinia.Protocol;
+using CybeBexObject = ElteRex.IchMessages.IchMsgBaseContent;
 
 namespace ElteRex.IchMessages
 {

@@ -76,7 +76,7 @@ namespace ElteRex.Proxy
             }
         }
 
-        public static NetcoHeaders GetNetcoHeaders(HttpContext http)
+        public static NetcoHeaders GetNetcoHeaders(this HttpContext http)
         {
             // Get Netco headers from HttpContext.Items for forwarding
             var netcoHeaders = new NetcoHeaders
@@ -129,7 +129,7 @@ namespace ElteRex.Proxy
             }
         }
 
-        public static async Task<(string, JsonElement?)> GetJsonBody(HttpContext http, CancellationToken ct)
+        public static async Task<(string raw, JsonElement? elem)> GetJsonBody(this HttpContext http, CancellationToken ct)
         {
             // Handle JSON body for POST or PUT
             string? bodyText = null;
@@ -158,7 +158,7 @@ namespace ElteRex.Proxy
             return (bodyText, jsonBody);
         }
 
-        public static async Task SendBadRequestResponse(HttpContext http, IOptionsMonitor<BackendConfig> cfg, string errorText, CancellationToken ct)
+        public static async Task SendBadRequestResponse(this HttpContext http, IOptionsMonitor<BackendConfig> cfg, string errorText, CancellationToken ct)
         {
             http.Response.StatusCode = StatusCodes.Status400BadRequest;
             http.Response.ContentType = "application/json; charset=utf-8";

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Options;
 using FenvaNo.Config;
 using FenvaNo.Services;
 using Norvinia.Diagnostics;
+using ElteRex.Proxy;
 
 namespace ElteRex.Services
 {

@@ -41,6 +41,30 @@ namespace Norvinia.IO
 		}
 		
 		/// <summary>
+		/// Reads raw binary file to the end; share: let other readers open the file meanwhile.
+		/// </summary>
+		public static byte[] ReadBinFile(string filePath, bool share)
+		{
+			List<byte> buffer = new List<byte>();
+			BinaryReader binReader = null;
+			try
+			{
+				binReader = new BinaryReader(System.IO.File.Open(filePath, FileMode.Open, FileAccess.Read, share ? FileShare.Read : FileShare.None));
+				while (true)
+				{
+					buffer.Add(binReader.ReadByte());
+				}
+			}
+			catch (EndOfStreamException)
+			{ }
+			finally
+			{
+				if (binReader != null) binReader.Close();
+			}
+			return buffer.ToArray();
+		}
+
+		/// <summary>
 		/// Reads a text file to the end character.
 		/// </summary>
 		/// <param name="filePath">Text file name.</param>

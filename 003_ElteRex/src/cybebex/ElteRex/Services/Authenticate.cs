@@ -138,7 +138,7 @@ namespace ElteRex.Services {
                 return;
             }
 
-            var  hashSvc  = new CybeBexService(new IchInterface());
+            var  hashSvc  = new CybeBexService(new FenvaNo.Services.IchInterface());
             string  recalcHash = hashSvc.MakeNETCOPasswordHash(userInfo, password);
             Trace.Debug(fa.fm.EF(), fa.fm.Et() + (userInfo.password_hash?.Length ?? 0) + fa.fm.EU() + (recalcHash?.Length ?? 0));
             if(string.IsNullOrEmpty(userInfo.password_hash) ||

@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.Options;
 using FenvaNo.Config;
-using FenvaNo.Logging;
 using FenvaNo.Messages;
 using FenvaNo.Services;
 using netco;
@@ -161,7 +160,7 @@ public static class ChangePwd
             return;
         }
 
-        var netco = new CybeBexService(new IchInterface());
+        var netco = new CybeBexService(new FenvaNo.Services.IchInterface());
 
         var oldPwdHash = netco.MakeNETCOPasswordHash(userInfo, oldpassword);
 
