@@ -55,6 +55,9 @@ internal class Program
 
         var componentName = "ich";
 
+        // windows-1251 (Protector key, decrypted config files) comes from the code-pages provider of the shared framework
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
         var appInfoDirectories = AppInfo.GetDirectories(); 
 
         FenvaNo.Info.AppInfo.EarlyChangeCurrentDirectory(args, appInfoDirectories);

@@ -68,6 +68,7 @@ namespace ElteRex.Services
             var username = body.Value.TryGetProperty("username", out var usernameProp) ? usernameProp.GetString() ?? "undefined" : "undefined";
             var password = body.Value.TryGetProperty("password", out var passwordProp) ? passwordProp.GetString() ?? "undefined" : "undefined";
             var salt     = body.Value.TryGetProperty("salt",     out var saltProp)     ? saltProp.GetString()     ?? "undefined" : "undefined";
+            var ha       = body.Value.TryGetProperty("ha",       out var haProp)       ? haProp.GetString()       ?? "undefined" : "undefined";
             var hashLen  = body.Value.TryGetProperty("hashlength", out var hashLenProp) && hashLenProp.TryGetInt32(out int hlen) ? hlen : 0;
 
             Trace.Info(Consts.DBG, $"MakeAnyHash - {verb} from src_ip={hdrs.src} username={username} password_len={password.Length} hasLen={hashLen} usehash={usehash}");
@@ -75,7 +76,7 @@ namespace ElteRex.Services
 
             // Compress
             var hash = new CybeBexService(new IchInterface());
-            var compressedStr = hash.MakeGenericHash(username, password, salt, hashLen, usehash);
+            var compressedStr = hash.MakeGenericHash(ha, salt, password, hashLen, usehash);
             Trace.Debug(Consts.DBG, Consts.COMPRESSED + compressedStr);
 
 

@@ -36,7 +36,7 @@ public static class SessionState
         var gid = body.Value.TryGetProperty(Constants.GID, out var gidEl) ? gidEl.GetString() ?? Constants.EMPTY : Constants.EMPTY;
         var seUid = headers.userid;
 
-        Trace.Info("/SessionStateGET", $"START trnid={gid}, src={headers.src} user_id={seUid} se_uid={headers.se_uid}");
+        Trace.Info("/SessionStateGET", $"START trnid={trnId}, src={headers.src} user_id={seUid} se_uid={headers.se_uid}");
 
         http.Response.StatusCode = 200;
         http.Response.ContentType = "application/json";
