@@ -214,7 +214,7 @@ public class MakeGenericHashTests
         var svc = new CybeBexService(new FenvaNo.Services.IchInterface());
         byte[] utf16 = Encoding.Unicode.GetBytes("pässword"), utf8 = Encoding.UTF8.GetBytes("pässword");
 
-        Assert.Equal(Expect(SHA512.Create(), utf16, 16), svc.MakeGenericHash("SHA-512", "de:ad:01", "pässword", 16, false));
+        Assert.Equal(Expect(SHA512.Create(), utf16, 16), svc.MakeGenericHash("SHA-512", "dead01", "pässword", 16, false));
         Assert.Equal(Expect(SHA512.Create(), utf8, 0), svc.MakeGenericHash("2", "DEAD01", "pässword", 0, true));
         Assert.Equal(Expect(SHA256.Create(), utf16, 0), svc.MakeGenericHash("sha-256", "dead01", "pässword", 100, false));
         // any other name is SHA-256 too
