@@ -29,7 +29,7 @@ public static class LoggerConfig
         Log.Logger = CrearLogger(NextLogFile(dir, baseName, ext));
 
         // para que ASP.NET use Serilog
-        builder.Host.UseSerilog();
+        builder.Host.UseSerilog(dispose: true);
 
         // Vigilante de cambio de día (par de líneas, sin timers pesados)
         IniciarVigilanteMedianoche(dir, baseName, ext);
