@@ -417,7 +417,6 @@ namespace Norvinia.Configuration
                 if (currWord.StartsWith("-/") || currWord.StartsWith("--"))
                 {
                     AddOrReplaceKV(switchValues, currWord.Substring(2), "1");
-                    currWord = string.Empty;
                     prevWord = string.Empty; // don't handle as kv anymore after storing curerntw to kv
                 }
                 else
@@ -429,7 +428,7 @@ namespace Norvinia.Configuration
                 else
                 if (currWord.StartsWith("-"))
                 {
-                    AddOrReplaceKV(switchValues, val.Substring(3), "1");
+                    AddOrReplaceKV(switchValues, val.Substring(1), "1");
                     currWord = string.Empty;
                     prevWord = string.Empty;
                 }

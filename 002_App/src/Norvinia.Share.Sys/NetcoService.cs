@@ -1,10 +1,7 @@
 using System.ServiceProcess;
 
 using Norvinia.Diagnostics;
-using Norvinia.Utilities.IO;
-using Norvinia.Utilities.Application;
 
-using netco.Common;
 
 namespace netco
 {

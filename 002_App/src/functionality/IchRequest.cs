@@ -3,7 +3,6 @@ using System.Net.NetworkInformation;
 using System.Collections.Generic;
 using Norvinia.Configuration;
 using Norvinia.Diagnostics;
-using Ionic.Zlib;
 using System.Resources;
 using System.IO;
 

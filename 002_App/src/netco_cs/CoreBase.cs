@@ -2,7 +2,6 @@ using System;
 using System.ServiceProcess;
 using System.Reflection;
 using System.IO;
-using System.Configuration.Install;
 
 
 using Norvinia.Configuration;

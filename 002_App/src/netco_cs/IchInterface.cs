@@ -620,7 +620,7 @@ namespace netco
 			if ((lres == 0) || (lres == 50))
 				LProb = false;
 
-			if ((lres == 0) && (settings.GetBooleanSetting("li"+li_+"fail", false)))
+			if (settings.GetBooleanSetting("li"+li_+"fail", false))
 			{
 				LProb = true;
 				lMEnd = DateTime.Now.AddDays(-1.0);

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Norvinia.Diagnostics;
-using Norvinia.Protocol;
 using Norvinia.Configuration;
-using netco.NetcoHelpers;
 
 namespace netco
 {
@@ -100,7 +98,7 @@ namespace netco
         public virtual void Configure(IchInterface ichif)
         {
             _ichIf = ichif;
-            _processName = _settings.GetSetting("processname", "noname_0");
+            _processName = _settings.GetSetting("processname", ichif.GetName());
             _ichIf.SetHostProcessName(_processName);
             _ichIf.SetIncomingNetcoReqHandler(HandleIncomingNetcoReq);
             _ichIf.EnableCustomHeaders(_settings.GetBooleanSetting("customheaderenable", true));
