@@ -16,7 +16,12 @@ public class NetcoCsStartTests
         var args = new List<string> { "--listener_host_prefix", "http://127.0.0.1" };
         if (withPort) args.AddRange(new[] { "--port", host.Port.ToString() });
         args.AddRange(extra);
-        return host.Start(dll, args);
+        // no port probe while HttpListener.Start() runs: a connection at that moment makes it throw on Linux
+        // (dotnet/corefx#35191); the program says when its interface is up
+        host.Start(dll, args, waitForPort: false);
+        Assert.True(ProgramHost.WaitFor(() => host.Output.Contains("Service interface start OK") || host.Process.HasExited, 60000), host.Output);
+        Assert.False(host.Process.HasExited, host.Output);
+        return host;
     }
 
     static JsonElement Json(string s) => JsonDocument.Parse(s).RootElement;
