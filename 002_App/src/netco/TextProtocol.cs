@@ -7,7 +7,6 @@ using Norvinia.Protocol.Transaction;
 using Norvinia.Protocol;
 using System.IO;
 using Norvinia.Diagnostics;
-using Norvinia.Data.Ascii;
 
 
 namespace Norvinia.Protocol

@@ -440,7 +440,12 @@ namespace Norvinia.Protocol.Transaction
 			/// <summary>
 			/// Spontaneous or request response with an error indication
 			/// </summary>
-            ERRORNOTIF = 4
+            ERRORNOTIF = 4,
+
+			/// <summary>
+			/// Plain item of no given kind
+			/// </summary>
+            UNSPECIFIED = 5
         }
         protected trnType _trnType;
 

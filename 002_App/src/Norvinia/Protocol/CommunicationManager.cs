@@ -294,7 +294,7 @@ namespace Norvinia.Protocol
         {
             int retId = -1;
             // if an invalid verb then do not allow a DOWNSTREAM posting
-            if (tti.Content.verb == "NOT_SET" && tti.Content.to != cCommMngrToAddress)
+            if (tti.GetTextTransactionItemType() == TextTransactionItem.trnType.NOT_SET && tti.Content.to != cCommMngrToAddress)
             {
                 Trace.Error("CommMgr.DoJobPosting DownStrm: trnId " + tti.Content.trnid + " Illegal verb '" + tti.Content.origverb + "'. Aborting...");
 
@@ -307,6 +307,7 @@ namespace Norvinia.Protocol
                 CopyTextTrnReqToResFields(tti, response);
                 tti.SetResponse(response);
                 tti.CallCompletionHandler(response);
+                tti.SetDone();
 
                 // do not require a posting to a real network connection
                 return retId;
@@ -728,6 +729,7 @@ namespace Norvinia.Protocol
 
             // we are calling the handler from an OUTSIDE WORK CONTEXT thread so this is not mutexed!
             tti.CallCompletionHandler(ttiRes);
+            tti.SetDone();
 
             // return true from this routine no othe ractions were created to remote FNP devices
             return true;
@@ -849,14 +851,18 @@ namespace Norvinia.Protocol
 
                     // tell asap .. 
                     tti.CallCompletionHandler(ttiresp);
+                    tti.SetDone();
 
 
                     return ttiresp;
 
                 case TextTransactionItem.trnType.CLOSE:
-                    net.StopWorking();
+                    if (net != null)
+                    {
+                        net.StopWorking();
 
-                    ProtAccessNetConns(0, uniqNetId, net, "CoreExecTxt 3/trnType.CLOSE");
+                        ProtAccessNetConns(0, uniqNetId, net, "CoreExecTxt 3/trnType.CLOSE");
+                    }
 
                     lock (networkDictionaryLock)
                     {
@@ -869,6 +875,7 @@ namespace Norvinia.Protocol
 
                     // tell asap ..important works both ways!
                     tti.CallCompletionHandler(ttiresp);
+                    tti.SetDone();
 
                     return ttiresp;
 
@@ -949,6 +956,7 @@ namespace Norvinia.Protocol
 
             // closes any issue with any object in any state when a crash occurs
             HandleReceivedNetTransactionItem(null, ttiRes, null);
+            req.SetDone();
         }
 
 

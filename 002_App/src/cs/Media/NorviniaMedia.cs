@@ -19,7 +19,7 @@ namespace Norvinia.Media
         }
 
         private static Regex mediaTypeRegExp = new Regex(@"^(?<media>serial|sockettcp|loopback):(?<mediaparams>.*)$");
-        private static Regex parametersRegExp = new Regex(@"(?<name>[a-z|A-Z]+)=(?<value>[a-z|A-Z|0-9|\.|\/]+),?");
+        private static Regex parametersRegExp = new Regex(@"(?<name>[a-z|A-Z]+)=(?<value>[a-z|A-Z|0-9|\.|\/|\-|_]+),?");
 
         public static string getMediaType(string connection)
         {
@@ -86,7 +86,7 @@ namespace Norvinia.Media
                     // if port is specified, then change ":9999" to ",port=9999"
                     // and setup sockettcp client connection
                     port = workconn.IndexOf(":");
-                    if (port > 8)
+                    if (port > 0)
                     {
                         workconn = workconn.Substring(0, port) + ",port=" + workconn.Substring(port + 1);
                     }

@@ -88,6 +88,7 @@ namespace Norvinia.Media
                 String strSocketSettings = hostname + ":" + iPortNr.ToString();
                 try
                 {
+                    tcpclnt = new TcpClient(); // a closed client can't connect again
                     tcpclnt.Connect(hostname, iPortNr);
                     if (IsConnected(tcpclnt.Client))
                     {

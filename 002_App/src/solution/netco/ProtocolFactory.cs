@@ -49,7 +49,7 @@ namespace Norvinia.Protocol
         Dictionary<string, string> protocolParams = getParameters(m.Groups["protocolparams"].Value);
 
         //Normalize the protocol name:
-        String protocolName = m.Groups["protocol"].Value;
+        String protocolName = m.Groups["protocol"].Value.ToLower();
         if (protocolName == "nmsg1p2") protocolName = "norvinia_nmsg1p2";
 
         switch (protocolName)

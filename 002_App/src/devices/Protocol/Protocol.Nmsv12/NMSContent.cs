@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Norvinia.Conversions;
-using Norvinia.Protocol.Collections;
 
 namespace Norvinia.Protocol.Nmsg1v2
 {

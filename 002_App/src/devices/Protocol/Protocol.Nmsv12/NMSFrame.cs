@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Norvinia.Conversions;
 using Norvinia.Cryptography;
-using Norvinia.Protocol.Collections;
 
 namespace Norvinia.Protocol.Nmsg1v2
 {

@@ -6,7 +6,6 @@ using Norvinia.Data.Nms1;
 using Norvinia.Protocol.Transaction;
 using Norvinia.Diagnostics;
 using Norvinia.Conversions;
-using NmsConsts = Norvinia.Protocol.Nmsg1v2.NMSSConsts;
 namespace Norvinia.Protocol.Nmsg1v2
 {
     /// <summary>

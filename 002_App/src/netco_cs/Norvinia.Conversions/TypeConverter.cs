@@ -1,0 +1,105 @@
+using System.Globalization;
+using System.Text;
+
+namespace Norvinia.Conversions
+{
+    /// <summary>
+    /// Conversions between texts, numbers and bytes.
+    /// </summary>
+    public static class TypeConverter
+    {
+        /// <summary>Hex text ("0A1B", "\0A\1B", "/0A/1B", "0A 1B") to bytes.</summary>
+        public static byte[] GetBytesFromHexString(string hex)
+        {
+            var sb = new StringBuilder();
+            foreach (char c in hex ?? "")
+            {
+                if (Uri.IsHexDigit(c)) sb.Append(c);
+                else if (c != '\\' && c != '/' && c != ' ' && c != '-' && c != ':')
+                    throw new FormatException("Not a hex string: " + hex);
+            }
+            if (sb.Length % 2 != 0) sb.Insert(0, '0');
+            return Convert.FromHexString(sb.ToString());
+        }
+
+        /// <summary>First count bytes as hex pairs, each preceded (leadingSep) or separated by sep.</summary>
+        public static string ListToHexStringEx(List<byte> data, int count, string sep, bool leadingSep)
+        {
+            var sb = new StringBuilder();
+            for (int i = 0; i < Math.Min(count, data.Count); i++)
+            {
+                if (leadingSep || i > 0) sb.Append(sep);
+                sb.Append(data[i].ToString("X2"));
+            }
+            return sb.ToString();
+        }
+
+        public static string BytesToSpacedHexStringByLen(byte[] data, int len, string sep)
+        {
+            return ListToHexStringEx(new List<byte>(data), len, sep, false);
+        }
+
+        public static string BytesToStringASC(byte[] data) { return Encoding.ASCII.GetString(data); }
+
+        public static string BytesToStringUTF8(byte[] data) { return Encoding.UTF8.GetString(data); }
+
+        public static byte[] StrToByteArray(string s, Encoding encoding) { return encoding.GetBytes(s ?? ""); }
+
+        /// <summary>Text between quote characters as ASCII, everything else as hex: 'AB'0D0A.</summary>
+        public static byte[] HybridStringToByteArray(string s, char quote)
+        {
+            var bytes = new List<byte>();
+            var parts = (s ?? "").Split(quote);
+            for (int i = 0; i < parts.Length; i++)
+                bytes.AddRange(i % 2 == 1 ? Encoding.ASCII.GetBytes(parts[i]) : GetBytesFromHexString(parts[i]));
+            return bytes.ToArray();
+        }
+
+        public static string ByteArrayToHybridString(byte[] data, char quote)
+        {
+            var sb = new StringBuilder();
+            bool inText = false;
+            foreach (byte b in data)
+            {
+                bool printable = b >= 0x20 && b < 0x7F && b != quote;
+                if (printable != inText) { sb.Append(quote); inText = printable; }
+                sb.Append(printable ? ((char)b).ToString() : b.ToString("X2"));
+            }
+            if (inText) sb.Append(quote);
+            return sb.ToString();
+        }
+
+        /// <summary>Decimal or 0x-hex; 0 for empty or bad text.</summary>
+        public static int FlexParseInt(string s)
+        {
+            int v;
+            return TryParseInt(s, out v) ? v : 0;
+        }
+
+        public static bool TryParseInt(string s, out int value)
+        {
+            s = (s ?? "").Trim();
+            if (s.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+                return int.TryParse(s.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out value);
+            return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
+        }
+
+        /// <summary>true/false, yes/no, on/off, 1/0 (any case).</summary>
+        public static bool TryParseBoolean(string s, out bool value)
+        {
+            switch ((s ?? "").Trim().ToLower())
+            {
+                case "true": case "yes": case "on": case "1": value = true; return true;
+                case "false": case "no": case "off": case "0": value = false; return true;
+                default: value = false; return false;
+            }
+        }
+
+        public static bool FlexParseBoolean(string s)
+        {
+            bool v;
+            TryParseBoolean(s, out v);
+            return v;
+        }
+    }
+}
