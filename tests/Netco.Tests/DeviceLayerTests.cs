@@ -77,7 +77,7 @@ public class DeviceLayerTests
     }
 
     [Fact]
-    public void Silent_device_unknown_verb_and_refused_connection_end_without_the_60s_wait()
+    public void Silent_device_unknown_verb_refused_connection_and_bad_protocol_end_without_the_60s_wait()
     {
         using var dev = Device(silent: true);
         var cm = new CommunicationManager();
@@ -95,6 +95,9 @@ public class DeviceLayerTests
             res = Run(cm, "TRANSP/transp:/127.0.0.1:" + ProgramHost.FreePort() + "/0/1/d=41", 5000);
             Assert.Equal("error", res.Content.status);
             Assert.Contains("failed to connect", res.Content.errorStatus);
+
+            res = Run(cm, "TRANSP/nosuch:/127.0.0.1:" + ProgramHost.FreePort() + "/0/1/d=41", 3000);
+            Assert.Contains("Improper protocol string", res.Content.errorStatus);
         }
         finally { cm.StopWorking(); }
     }
