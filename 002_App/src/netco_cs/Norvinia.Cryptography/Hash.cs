@@ -4,8 +4,9 @@ using System.IO;
 namespace Norvinia.Cryptography
 {
     /// <summary>
-    /// Checksums of the Protector file format: CRC-16/CCITT (polynomial 0x1021, start 0xFFFF) over the data,
-    /// stored after it in two bytes, high byte first.
+    /// Checksums of the Protector file format and of NMS frames: CRC-16/CCITT (polynomial 0x1021, start 0xFFFF).
+    /// The Protector format stores it after the data in two bytes, high byte first. The product's own algorithms
+    /// are not in the sources; host and stand-ins share this one.
     /// </summary>
     public static class Hash
     {
@@ -49,6 +50,12 @@ namespace Norvinia.Cryptography
             for (int i = 0; i < data.Length - 2; i++)
                 crc = Step(crc, data[i]);
             return crc == (ushort)((data[data.Length - 2] << 8) | data[data.Length - 1]);
+        }
+
+        /// <summary>16-bit checksum of an NMS frame's content.</summary>
+        public static ushort CountNMSCRC(byte[] data)
+        {
+            return CountProtectorCRC(data);
         }
     }
 }
