@@ -293,7 +293,9 @@ namespace Norvinia.Protocol
 				}
 
 				if(value_rec == true) {
-					proto.got_values++;
+					if(v.ValueID != (NMSValueID) cCount_id) {
+						proto.got_values++;
+					}
 					if(proto.got_values == 1) {
 						Trace.Debug("ProtNms.GetAllHandler: GET ALL counter # " + proto.got_values);
 					}
@@ -752,9 +754,12 @@ namespace Norvinia.Protocol
 			
 			_requestHandler = NMSRequestHandlers.SelectHandler(ref dataAtom, _req.GetFrame().Content, ref logtxt);
 			if(_requestHandler != new NMSRequestHandlers.requestHandler(NMSRequestHandlers.RejectionHandler)) {
+				if (waitForReply) {
+					ArmReplyWait(_req.TimeoutMs);
+				}
 				SendFrame(_req, _req.GetSendFunction(), _req.GetFrame());
 				if (waitForReply) {
-					WaitForReply(_req.TimeoutMs);
+					WaitForReply();
 				}
 			} else {
 				if(logtxt.Length < 1) {
@@ -782,14 +787,17 @@ namespace Norvinia.Protocol
 		}
 
 		//***********************************************
-		private void WaitForReply(int timeOutMs) {
+		// before the request is sent: an answer that comes at once finds the request waiting
+		private void ArmReplyWait(int timeOutMs) {
 			expected_count = 0;
 			got_values = 0;
 
 			_aTimer.Interval = timeOutMs;            
 			_waitingResp = true;
 			_aTimer.Enabled = true;
+		}
 
+		private void WaitForReply() {
 			DateTime t0 = DateTime.Now, now = t0;
 			while(_waitingResp) {
 				Thread.Sleep(5);
@@ -1015,7 +1023,7 @@ namespace Norvinia.Protocol
 		//***********************************************
 		private void HandleReceivedFrame(NMSContent incoming) {
 			if(IsUpStreamRequest(ref incoming) == false) {
-				if(DoesReqIdMatch(incoming)) {
+				if(_waitingResp && DoesReqIdMatch(incoming)) {
 					Fix4273(incoming);
 					Trace.Msg("ProtNms.HRF  ^ " + GetMediaTraceName() + " #" + _req.GetWorkQueueId() + " " + NMSFrameUtil.toString(incoming));
 					AuxBargAboutValueMsgIn(ref incoming);

@@ -163,7 +163,15 @@ namespace Norvinia.Protocol
                 DeliverResult(ti);
                 return null;
             }
-            return Protocol.ExecuteTransactionItem(iJobId, ti);
+            TransactionItem res = Protocol.ExecuteTransactionItem(iJobId, ti);
+            if (ti.IsProtocolInternal)
+            {
+                // the protocol calls back only for items that are not its own steps (e.g. an NMS array
+                // "delete all"); their text transaction counts them too
+                if (res != null) ti.OptErrorText = res.OptErrorText;
+                DeliverResult(ti);
+            }
+            return res;
         }
 
         private void JobExceptionHandler(int iJobId, TransactionItem ti, Norvinia.Queue.ThreadSafeMsgQueueExceptionEventArgs args)

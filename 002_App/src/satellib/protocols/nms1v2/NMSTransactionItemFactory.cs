@@ -273,7 +273,7 @@ namespace Norvinia.Protocol.Nmsg1v2
 							case TextTransactionItem.trnType.GET:
 								if (bda.ArrIdx < 0 && strTmp.IndexOf("array") == 0) {
 									bda.ArrIdx = 0;
-									bda.ItemOp = "all1by1";
+									bda.ItemOp = strTmp = "all1by1";
 								}
 								bool implicitArrAllItems1By1 = false;
 								if (     strTmp.IndexOf("all1by1") >= 0 
