@@ -26,7 +26,7 @@ namespace ControllerApi.Services
             System.Text.Json.JsonElement? bodyJson = null;
             if (ctx.Http.Request.Method == HttpMethods.Post || ctx.Http.Request.Method == HttpMethods.Put)
             {
-                if (!(bool)ctx.Http.Items[AppConst.Key_BodyIsJsonChecked])
+                if (ctx.Http.Items[AppConst.Key_BodyIsJsonChecked] is not true)
                 {
                     (rawBody, bodyJson) = await ProxyUtil.GetJsonBody(ctx.Http, ctx.Ct);
                     if (action == AppConst.ACTION_EXECUTE && bodyJson?.TryGetProperty(AppConst.Q_ACTION, out var act) == true)

@@ -59,6 +59,7 @@ namespace Norvinia.Diagnostics
             string output = proc.StandardOutput.ReadToEnd();
             string err = proc.StandardError.ReadToEnd();
             if (err != null && err.Length > 0) { Trace.Error(err); }
+            proc.WaitForExit();
             retVal = proc.ExitCode;
             processId = -1;
             proc.Close();

@@ -61,7 +61,7 @@ public static class ControllerAPI
         const string source = Cf.ControllerConsts.SourceComputing;
         Trace.Info(source, $"Executing '{command}' '{arguments}' '{packageConfig}'" + Environment.NewLine);
         var executeExt = new ExecuteExt();
-        var output = executeExt.ExecuteCommandWithOutput(command, arguments, packageConfig) ?? Cf.ControllerConsts.EmptyString;
+        var output = executeExt.ExecuteCommandWithOutput(command, arguments, Path.GetDirectoryName(packageConfig)) ?? Cf.ControllerConsts.EmptyString;
         Trace.Info(source, $"Execute output length: {output.Length}");
         return output;
     }

@@ -1,3 +1,4 @@
+using ControllerApi.Proxy;
 using FenvaNo.Info;
 using Serilog;
 
@@ -41,6 +42,9 @@ public static class MiddlewareInterface
             }else{
                 ctx.Items["DeviceId"] = -1;
             }
+            foreach (var key in new[] { AppConst.Key_DstApp, AppConst.Key_DstFile, AppConst.Key_SrcFunc, AppConst.Key_SrcApp, AppConst.Key_NctpTurnAsk, AppConst.Key_NctpTurnIs })
+                if (ctx.Request.Query.TryGetValue(key, out var field))
+                    ctx.Items[key] = field.ToString();
             var loggedQuery = QueryString.Create(
                 ctx.Request.Query.Where(q => !string.Equals(q.Key, "Token", StringComparison.OrdinalIgnoreCase)));
             Log.Information("HTTP {Method} {Path}{Query} from {Ip}",

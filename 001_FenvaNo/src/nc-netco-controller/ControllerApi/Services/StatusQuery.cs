@@ -33,7 +33,7 @@ public static class StatusQuery
             ["__uptime[secs]"] = Math.Round(AppInfo.Uptime.TotalSeconds, 1),
             ["__startime"] = AppInfo.StartTime.ToString("o"),
             ["__curtime"] = DateTimeOffset.UtcNow.ToString("o"),
-            ["__client_ip"] = http.Items["request_ip"]?.ToString()
+            ["__client_ip"] = http.Items["IP"]?.ToString()
                               ?? http.Connection.RemoteIpAddress?.ToString()
                               ?? "localhost",
         };
