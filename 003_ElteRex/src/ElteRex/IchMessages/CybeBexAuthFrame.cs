@@ -215,11 +215,11 @@ namespace ElteRex.IchMessages
             LightJsmn.AddTextField(true, ref outs, IchMsgAuthContent.csecuresessionid, Content.securesessionid, s);
             if (!string.IsNullOrEmpty(Content.userinfo_json))
             {
-                outs += "," + IchMsgAuthContent.cuserinfo + ":" + Content.userinfo_json;
+                outs += ",\"" + IchMsgAuthContent.cuserinfo + "\":" + Content.userinfo_json;
             }
             if (!string.IsNullOrEmpty(Content.groupinfo_json))
             {
-                outs += "," + IchMsgAuthContent.cgroupinfo + ":" + Content.groupinfo_json;
+                outs += ",\"" + IchMsgAuthContent.cgroupinfo + "\":\"" + Content.groupinfo_json + "\"";
             }
             return outs;
         }

@@ -180,7 +180,7 @@ public static class ChangePwd
         if (!string.IsNullOrEmpty(for_username) && (for_username != username))
         {
             if (string.IsNullOrEmpty(userInfo.group) ||
-                (userInfo.group_is_admin != ApiMessages.False && userInfo.group_is_admin != ApiMessages.True))
+                userInfo.group_is_admin != ApiMessages.True)
             {
                 Trace.Warning(NetcoConsts.ReqIchGuid, $"{username} request refuse: impossible change his own alien password in profile {for_username} of limited access");
                 await SendResponse(http, ChangePasswordConsts.VerbName, trnid, verbattr, username, origin_ip, servicename, thisService, ApiMessages.NmlStatusError,
