@@ -182,12 +182,12 @@ namespace Norvinia.Data.Nms1
         #region ctors
         public NMSArrayIPRoute(byte[] data, int startIndex)
         {
-            _ipAddr = ByteConverter.FromNetData(BitConverter.GetBytes(BitConverter.ToUInt32(data, startIndex)));
+            _ipAddr = ByteConverter.FromNetDataUInt32(BitConverter.GetBytes(BitConverter.ToUInt32(data, startIndex)));
             _cidr = data[startIndex + 4];
             _mode = data[startIndex + 5];
             if (_mode == 1)
             {
-                _gateway = ByteConverter.FromNetData(BitConverter.GetBytes(BitConverter.ToUInt32(data, startIndex + 6)));
+                _gateway = ByteConverter.FromNetDataUInt32(BitConverter.GetBytes(BitConverter.ToUInt32(data, startIndex + 6)));
             }
             else
             {
@@ -272,7 +272,7 @@ namespace Norvinia.Data.Nms1
 
         public NMSArrayIPAddr(byte[] data, int startIndex)
         {
-            _ipAddr = ByteConverter.FromNetData(BitConverter.GetBytes(BitConverter.ToUInt32(data, startIndex)));
+            _ipAddr = ByteConverter.FromNetDataUInt32(BitConverter.GetBytes(BitConverter.ToUInt32(data, startIndex)));
             _cidr = data[startIndex + 4];
             _device = Encoding.ASCII.GetString(data, startIndex + 5, data.Length - startIndex - 5);
         }

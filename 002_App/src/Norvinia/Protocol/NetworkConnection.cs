@@ -50,6 +50,13 @@ namespace Norvinia.Protocol
         {
         }
 
+        /////////////////////////////////////////////////////////////////////
+        /// media and protocol made by the caller (Norvinia.Data.Nms1.Device)
+        public NetworkConnection(IMediaInterface media, IProtocol protocol)
+            : this(media, protocol, null)
+        {
+        }
+
         private NetworkConnection(IMediaInterface media, IProtocol protocol, HandleNetworkConnectionEventDlg connEvHandler)
         {
             Media = media;
@@ -142,6 +149,20 @@ namespace Norvinia.Protocol
         {
             if (ti.GetSendFunction() == null) ti.SetSendFunction(new TransactionItem.sendData(SendData));
             return _jobQueue.PostTransactionItem(ti);
+        }
+
+        /// <summary>Posts the item and waits until the queue has run it.</summary>
+        public void ExecJobSynch(TransactionItem ti)
+        {
+            PostJob(ti);
+            ti.WaitDone();
+        }
+
+        /// <summary>Waits until every posted item has run; then stops when andStop.</summary>
+        public void WaitAllDone(bool andStop)
+        {
+            _jobQueue.WaitForAllDone();
+            if (andStop) StopWorking();
         }
 
         /////////////////////////////////////////////////////////////////////

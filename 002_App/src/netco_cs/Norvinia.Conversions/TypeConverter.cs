@@ -78,6 +78,24 @@ namespace Norvinia.Conversions
         }
 
         /// <summary>Decimal or 0x-hex; 0 for empty or bad text.</summary>
+        /// <summary>Decimal integer within [min, max]; ok tells whether the text was one.</summary>
+        private static long StrictParse(string s, long min, long max, out bool ok)
+        {
+            long v;
+            ok = long.TryParse((s ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out v) && v >= min && v <= max;
+            return ok ? v : 0;
+        }
+
+        public static int StrictParseSint8(string s, out bool ok) { return (int)StrictParse(s, sbyte.MinValue, sbyte.MaxValue, out ok); }
+
+        public static ushort StrictParseUint16(string s, out bool ok) { return (ushort)StrictParse(s, 0, ushort.MaxValue, out ok); }
+
+        public static short StrictParseSint16(string s, out bool ok) { return (short)StrictParse(s, short.MinValue, short.MaxValue, out ok); }
+
+        public static uint StrictParseUint32(string s, out bool ok) { return (uint)StrictParse(s, 0, uint.MaxValue, out ok); }
+
+        public static int StrictParseSint32(string s, out bool ok) { return (int)StrictParse(s, int.MinValue, int.MaxValue, out ok); }
+
         public static int FlexParseInt(string s)
         {
             int v;

@@ -10,11 +10,24 @@ namespace Norvinia.Data.Nms1
 
         public NMSValueID(string dotted)
         {
-            var parts = (dotted ?? "").Trim().Split('.');
-            ushort level = parts.Length > 1 ? ushort.Parse(parts[0]) : (ushort)0;
-            ushort number = ushort.Parse(parts[parts.Length - 1]);
-            if (level > 15 || number > 4095) throw new FormatException("Improper NMS id: " + dotted);
+            ushort level, number;
+            ConvertNmsStringToId(dotted, out level, out number);
             _raw = (ushort)((level << 12) | number);
+        }
+
+        public NMSValueID(ushort level, ushort number)
+        {
+            if (level > 15 || number > 4095) throw new FormatException("Improper NMS id: " + level + "." + number);
+            _raw = (ushort)((level << 12) | number);
+        }
+
+        /// <summary>"level.number" (or "number": level 0) to its two parts.</summary>
+        public static void ConvertNmsStringToId(string dotted, out ushort level, out ushort number)
+        {
+            var parts = (dotted ?? "").Trim().Split('.');
+            level = parts.Length > 1 ? ushort.Parse(parts[0]) : (ushort)0;
+            number = ushort.Parse(parts[parts.Length - 1]);
+            if (level > 15 || number > 4095) throw new FormatException("Improper NMS id: " + dotted);
         }
 
         private NMSValueID(ushort raw) { _raw = raw; }
