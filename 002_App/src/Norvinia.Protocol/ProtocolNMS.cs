@@ -1023,7 +1023,7 @@ namespace Norvinia.Protocol
 		//***********************************************
 		private void HandleReceivedFrame(NMSContent incoming) {
 			if(IsUpStreamRequest(ref incoming) == false) {
-				if(_waitingResp && DoesReqIdMatch(incoming)) {
+				if(_req != null && _waitingResp && DoesReqIdMatch(incoming)) {
 					Fix4273(incoming);
 					Trace.Msg("ProtNms.HRF  ^ " + GetMediaTraceName() + " #" + _req.GetWorkQueueId() + " " + NMSFrameUtil.toString(incoming));
 					AuxBargAboutValueMsgIn(ref incoming);
