@@ -8,11 +8,6 @@ namespace Norvinia.DateAndTime
     // Delegate for timer tick(s)
     public delegate void ElapsedEventHandler(object sender, ElapsedEventArgs e);
 
-    // Event argument that is passed through timer-tick delegate; currently carries no data
-    public class ElapsedEventArgs
-    {
-    }
-
     /// <summary>
     /// This is a simple time class that supports
     /// setting the interval and enabling and disabling

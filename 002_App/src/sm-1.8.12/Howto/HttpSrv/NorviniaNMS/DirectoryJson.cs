@@ -23,7 +23,7 @@ namespace Norvinia.IO
 
       private static void BuildJson(string path, StringBuilder sb)
       {
-         FileAttributes attr = File.GetAttributes(path);
+         FileAttributes attr = System.IO.File.GetAttributes(path);
          bool isDir = (attr & FileAttributes.Directory) == FileAttributes.Directory;
          if (isDir)
          {
