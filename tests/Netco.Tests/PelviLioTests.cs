@@ -48,7 +48,7 @@ public class PelviLioStartTests
             ? string.Join("\n", Directory.GetFiles(logDir).Select(f => { using var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite); return new StreamReader(s).ReadToEnd(); }))
             : "";
         Assert.True(ProgramHost.WaitFor(() => host.Output.Contains("PelviLio, version: "), 15000), host.Output);
-        host.Interrupt(); // Ctrl+C flushes the log
+        host.Http.GetAsync("/testc/c/x?verb=shutdown").Wait(); // the host flushes the log when it stops
         Assert.True(host.WaitForExit(15000));
         Assert.Contains("PelviLio, version: ", Log());
         Assert.Contains("[group.cs]", Log());

@@ -71,8 +71,6 @@ public sealed class ProgramHost : IDisposable
 
     public bool WaitForExit(int ms) => Process.WaitForExit(ms);
 
-    /// <summary>Ctrl+C: sends SIGINT to the program.</summary>
-    public void Interrupt() => System.Diagnostics.Process.Start("kill", new[] { "-INT", Process.Id.ToString() })!.WaitForExit();
 
     public static bool WaitFor(Func<bool> condition, int ms)
     {
