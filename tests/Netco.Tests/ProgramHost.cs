@@ -71,7 +71,6 @@ public sealed class ProgramHost : IDisposable
 
     public bool WaitForExit(int ms) => Process.WaitForExit(ms);
 
-
     public static bool WaitFor(Func<bool> condition, int ms)
     {
         var until = DateTime.UtcNow.AddMilliseconds(ms);
