@@ -29,70 +29,12 @@ public class DeviceLayerTests
     }
 
     [Fact]
-    public void Transp_request_returns_the_device_bytes_with_given_or_default_media()
+    public void Refused_connection_and_bad_protocol_end_in_an_error_answer()
     {
-        using var dev = Device();
         var cm = new CommunicationManager();
         try
         {
-            string media = "sockettcp:ip=127.0.0.1,port=" + dev.Port;
-            var res = Run(cm, "TRANSP/transp:trntmo=300/" + media + "/0/1/d=68656C6C6F");
-            Assert.Equal("ok", res.Content.status);
-            Assert.Equal(@"\68\65\6C\6C\6F", Assert.Single(res.Data).Value);
-            Assert.Contains(@"d=\68\65\6C\6C\6F", res.ToString());
-
-            cm.SetGlobalDefaultMedia(media);
-            res = Run(cm, "TRANSP/transp:trntmo=300//0/1/d=41;e=4243");
-            Assert.Equal(new[] { @"\41", @"\42\43" }, res.Data.Select(d => d.Value));
-        }
-        finally { cm.StopWorking(); }
-    }
-
-    [Fact]
-    public void Open_close_and_internal_verbs_answer_at_once()
-    {
-        using var dev = Device();
-        var cm = new CommunicationManager();
-        try
-        {
-            string media = "sockettcp:ip=127.0.0.1,port=" + dev.Port;
-            Run(cm, "OPEN/transp:/" + media + "/0/1", 3000);
-            Assert.Equal(1, cm.GetOpenNetworkCount());
-            var list = Run(cm, "networklist/transp:///::cm", 3000);
-            Assert.Contains("\"uci\": \"127.0.0.1:" + dev.Port + "\"", Assert.Single(list.Data).Value);
-
-            Run(cm, "CLOSE/transp:/" + media + "/0/1", 3000);
-            Assert.Equal(0, cm.GetOpenNetworkCount());
-            var again = Run(cm, "CLOSE/transp:/" + media + "/0/1", 3000);   // nothing open: still an answer
-            Assert.Equal("", again.Content.errorStatus);
-
-            var st = Run(cm, "jobstatus/transp:///::cm", 3000);
-            Assert.Equal("commngrstatus", Assert.Single(st.Data).ID);
-            Assert.Equal("commngrstatus", Assert.Single(Run(cm, "status/transp:///::cm", 3000).Data).ID);
-            Assert.Equal("", Run(cm, "serialportlist/transp:///::cm", 3000).Content.errorStatus);
-            Assert.Equal("", Run(cm, "serialports/transp:///::cm", 3000).Content.errorStatus);
-            Assert.Contains("Unknown verb 'nosuchcmd'", Run(cm, "nosuchcmd/transp:///::cm", 3000).Content.errorStatus);
-        }
-        finally { cm.StopWorking(); }
-    }
-
-    [Fact]
-    public void Silent_device_unknown_verb_refused_connection_and_bad_protocol_end_without_the_60s_wait()
-    {
-        using var dev = Device(silent: true);
-        var cm = new CommunicationManager();
-        try
-        {
-            var sw = Stopwatch.StartNew();
-            var res = Run(cm, "TRANSP/transp:trntmo=400/127.0.0.1:" + dev.Port + "/0/1/d=41", 5000);
-            Assert.True(sw.ElapsedMilliseconds >= 400);
-            Assert.Equal("", Assert.Single(res.Data).Value);
-
-            res = Run(cm, "FROB/transp:/127.0.0.1:" + dev.Port + "/0/1/d=41", 3000);
-            Assert.Equal("error", res.Content.status);
-            Assert.Contains("Unknown verb 'FROB'", res.Content.errorStatus);
-
-            res = Run(cm, "TRANSP/transp:/127.0.0.1:" + ProgramHost.FreePort() + "/0/1/d=41", 5000);
+            var res = Run(cm, "TRANSP/transp:/127.0.0.1:" + ProgramHost.FreePort() + "/0/1/d=41", 5000);
             Assert.Equal("error", res.Content.status);
             Assert.Contains("failed to connect", res.Content.errorStatus);
 

@@ -105,8 +105,6 @@ namespace Norvinia.Conversions
 
         public static string BytesToStringUTF8(byte[] data) { return Encoding.UTF8.GetString(data); }
 
-        public static byte[] StrToByteArray(string s, Encoding encoding) { return encoding.GetBytes(s ?? ""); }
-
         /// <summary>Text between quote characters as ASCII, everything else as hex: 'AB'0D0A.</summary>
         public static byte[] HybridStringToByteArray(string s, char quote)
         {
