@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Norvinia.Configuration;
 using Norvinia.Diagnostics;
 using Norvinia.Protocol;
@@ -18,6 +19,10 @@ namespace netco
             base.Init();
             _servicename = Core.ComponentName;
             _cm = new CommunicationManager();
+            _cm.SetHostEventHandler(OnCommManagerEvent);
+            AddMsgHandler(new IchReqHandlerDef("query", new IchReqHandlerDef.IchReqHandler(HandleTextQuery)));
+            AddMsgHandler(new IchReqHandlerDef("querydata", new IchReqHandlerDef.IchReqHandler(HandleTextQuery)));
+            AddMsgHandler(new IchReqHandlerDef("info", new IchReqHandlerDef.IchReqHandler(HandleInfo)));
         }
 
         public NetcoService(IchInterface ichIf, FlexSettings settings) : base(ichIf, settings)
@@ -29,6 +34,27 @@ namespace netco
             base.Configure(ichif);
             _cm.SetGlobalAutoCloseTimeoutMs(_settings.GetIntSetting("autoclose_ms", 30000));
             _cm.SetGlobalDefaultMedia(_settings.GetSetting("defmedia", ""));
+
+            // inbound text-protocol server: "host/port/protocol"
+            string inboundServer = _settings.GetSetting("inbound_server", "");
+            if (inboundServer.Length > 0)
+            {
+                string[] conf = inboundServer.Trim().Split('/');
+                string host = conf[0].Trim();
+                string port = "0";
+                string protocol = "textprotocol:";
+                if (conf.Length > 1)
+                {
+                    port = conf[1].Trim();
+                }
+                if (conf.Length > 2 && conf[2].Length > 2)
+                {
+                    protocol = conf[2].Trim();
+                }
+                int portNo = 0;
+                int.TryParse(port, out portNo);
+                _cm.CreateIncomingFNPSocketServer(host, portNo, protocol, false);
+            }
         }
 
         public override void RequestStop()
@@ -138,8 +164,140 @@ namespace netco
         void OnTextJobDone(object req, TextTransactionItem res, object ichReqObj)
         {
             IchRequest ichReq = (IchRequest)ichReqObj;
+            string text = res.ToStringPlainText(ichReq.CallerData != 0);   // 1: data only (querydata), 2: raw transparent URL
+            if (ichReq.CallerData == 2)
+            {
+                text = text.Replace("\\", "/");
+            }
             respCount++;
-            _ichIf.SendResponse(ref ichReq, res.ToStringPlainText(false), IchInterface.RespStatus.OK, "text/plain");
+            _ichIf.SendResponse(ref ichReq, text, IchInterface.RespStatus.OK, "text/plain");
+        }
+
+        /// <summary>
+        /// A command of an inbound text-protocol client (|SOM|VERB/...|EOM|) runs as a job; its answer goes back to that client.
+        /// </summary>
+        void OnCommManagerEvent(CommunicationManager.cmEventType evType, NetworkConnection net, TextTransactionItem tti)
+        {
+            if (evType != CommunicationManager.cmEventType.UPSTREAM || net == null || !net.Protocol.IsTextProtocol()) return;
+            tti.SetCompletionHandlerAndObjectRef(OnInboundJobDone, net);
+            _cm.PostJob(tti);
+        }
+
+        void OnInboundJobDone(object req, TextTransactionItem res, object netObj)
+        {
+            TransactionItem ti = new TransactionItem();
+            ti.SetOriginalTextTransaction(res);
+            ((NetworkConnection)netObj).PostJob(ti);
+        }
+
+        /// <summary>
+        /// sfunc "query" (full reply) and "querydata" (data only): the body is a text-form request, the reply plain text.
+        /// </summary>
+        protected void HandleTextQuery(IchReqHandlerArgs args)
+        {
+            string text = (args.body != null && args.body.GetLength() > 0) ? args.body.GetText() : "";
+            if (text.Trim().Length < 5)
+            {
+                text = "jobstatus////::cm";
+            }
+            text = text.Replace("\r\n", " ").Replace("\n", " ").Replace("{", "").Replace("}", "");
+            TextTransactionItem tti = new TextTransactionItem(text);
+            args.ichReq.CallerData = (args.sfunc == "querydata") ? 1 : 0;
+            tti.SetCompletionHandlerAndObjectRef(OnTextJobDone, args.ichReq);
+            _cm.PostJob(tti);
+        }
+
+        protected override void HandleUnmappedMsgCgi(IchReqHandlerArgs args)
+        {
+            respCount++;
+            _ichIf.SendResponse(ref args.ichReq, _ichIf.MakeJsonStatus(false, "Unknown sfunc '" + args.sfunc + "'"),
+                IchInterface.RespStatus.BadRequest, IchInterface.cApplicationJson);
+        }
+
+        const string cTransparentPage = "/transparent";
+
+        static bool IsEnvironmentPage(string page)
+        {
+            return page == "/env" || page == "/environment";
+        }
+
+        public override bool CheckHandleIncHttpReq(ref IchRequest ichReq, VariantBody body, string rawUrl)
+        {
+            string page = rawUrl.Split('?')[0].ToLower();
+            return base.CheckHandleIncHttpReq(ref ichReq, body, rawUrl) || IsEnvironmentPage(page) || page.IndexOf(cTransparentPage) == 0;
+        }
+
+        protected override void HandleUnMappedHttpRequest(IchReqHandlerArgs args)
+        {
+            if (IsEnvironmentPage(args.pageName))
+            {
+                HandleEnvironmentPage(args);
+                return;
+            }
+            if (args.pageName.IndexOf(cTransparentPage) == 0)
+            {
+                HandleSimpleTransport(args);
+                return;
+            }
+            base.HandleUnMappedHttpRequest(args);
+        }
+
+        static string SerialPortList(string endl)
+        {
+            List<string> ports = new List<string>();
+            Norvinia.Media.MediaFactory.GetAvailableInterfaces("serial", ref ports);
+            return "Serial ports: " + ports.Count.ToString() + endl + string.Join(", ", ports);
+        }
+
+        /// <summary>
+        /// Environment page (/env, /environment): machine, start and now in UTC, serial ports.
+        /// </summary>
+        protected void HandleEnvironmentPage(IchReqHandlerArgs args)
+        {
+            args.responseString = "Machine: " + System.Environment.MachineName
+                + "\r\nStarted (UTC): " + DtStarted.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss")
+                + "\r\nNow (UTC): " + System.DateTime.Now.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss")
+                + "\r\n" + SerialPortList("\r\n") + "\r\n";
+            respCount++;
+            _ichIf.SendResponse(ref args.ichReq, args.responseString, IchInterface.RespStatus.OK, "text/plain");
+        }
+
+        protected override string GetExtraDataForStatusCgi(IchReqHandlerArgs args)
+        {
+            return "<p>" + SerialPortList("<br>") + "</p>";
+        }
+
+        /// <summary>
+        /// Raw transparent URL /transparent?media=..&prot=transp:&request=<hex>&devid=<n>&frameend_ms=<n>
+        /// (request data also as the body): one TRANSP job, the received bytes as text.
+        /// </summary>
+        protected void HandleSimpleTransport(IchReqHandlerArgs args)
+        {
+            string media = args.ichReq.GetSingleParameter("media", "");
+            string prot = args.ichReq.GetSingleParameter("prot", "transp:");
+            string request = args.ichReq.GetSingleParameter("request", "");
+            int devid = 0;
+            int.TryParse(args.ichReq.GetSingleParameter("devid", "0"), out devid);
+            int frameEndMs = 0;
+            int.TryParse(args.ichReq.GetSingleParameter("frameend_ms", "0"), out frameEndMs);
+            if (request.Length == 0 && args.body != null && args.body.GetLength() > 0)
+            {
+                request = args.body.GetText().Trim();
+            }
+
+            TextFrameContent c = new TextFrameContent();
+            c.verb = "TRANSP";
+            c.prot = prot;
+            c.media = media;
+            c.to = devid.ToString();
+            TextDataAtom tda = new TextDataAtom("1", request);
+            tda.TranspFrameEndTmoMs = frameEndMs;
+            c.Data.Add(tda);
+            TextTransactionItem tti = new TextTransactionItem();
+            tti.SetContent(c);
+            args.ichReq.CallerData = 2;
+            tti.SetCompletionHandlerAndObjectRef(OnTextJobDone, args.ichReq);
+            _cm.PostJob(tti);
         }
 
         /// <summary>

@@ -179,7 +179,16 @@ namespace Norvinia.Protocol
             _dtLastActivity = DateTime.Now;
             if (cbReason == IProtocol.cbType.RECEIVE_TRN_ITEM && ti != null)
             {
-                DeliverResult(ti);
+                if (Protocol.IsTextProtocol())
+                {
+                    // a command of an inbound text client: upstream traffic, not the answer to a job of ours
+                    // (an item without an original text transaction is how the CommunicationManager tells them apart)
+                    if (_trnHandler != null) _trnHandler(this, ti.GetOriginalTextTransaction(), new TransactionItem());
+                }
+                else
+                {
+                    DeliverResult(ti);
+                }
             }
             return 0;
         }
