@@ -7,7 +7,7 @@ namespace netco
     /// <summary>
     /// The JSON frame of a device request and its answer (written the way NotificationRequestFrame is):
     /// { "trnid", "verb", "verbattr", "appmsgtype", "prot", "media", "from", "to", "timeoutms", "status", "error",
-    ///   "data": [ { "id", "v" (or "value"), "idx" } ] } — the fields of TextFrameContent and TextDataAtom.
+    ///   "data": [ { "id", "v" (or "value"), "idx", "iopt" (request only) } ] } — the fields of TextFrameContent and TextDataAtom.
     /// </summary>
     public class ObtaLinLowAPIFrame
     {
@@ -54,6 +54,7 @@ namespace netco
                 TextDataAtom tda = new TextDataAtom(jsonp.TryGetStringValue(objPath + "id"));
                 tda.Value = jsonp.HasKey(objPath + "v") ? jsonp.GetValue(objPath + "v") : jsonp.GetValue(objPath + "value");
                 tda.ArrIdx = jsonp.TryGetIntValue(objPath + "idx", -1);
+                tda.ItemOp = jsonp.TryGetStringValue(objPath + "iopt");
                 c.Data.Add(tda);
             }
         }
