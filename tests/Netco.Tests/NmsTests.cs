@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json;
 using Norvinia.Conversions;
 using Norvinia.Cryptography;
 using Norvinia.Data.Nms1;
@@ -9,107 +10,101 @@ using Norvinia.Protocol.Transaction;
 namespace Netco.Tests;
 
 /// <summary>
-/// NETCO CS NMS requests (norvinia_nmsg1p2) through CommunicationManager -> NetworkConnection -> ProtocolNMS -> TCP,
-/// against the device stand-in (stubs/Device --nms) started as a process; then the frame, checksum, id and address rules.
+/// NETCO CS NMS requests (norvinia_nmsg1p2) through the running program's /msg.cgi (JSON and text form),
+/// against the device stand-in (stubs/Device --nms); then the frame, checksum, id and address rules.
 /// </summary>
 public class NmsTests
 {
     const string Table = "1.650=76312E32;1.772=01;1.256=4E56;1.395=0102;1.398=03;1.769=0405;9.652=06;1.3090=00;1.3208[]=0A000001,0A000002";
 
+    /// <summary>The NMS device stand-in and NETCO CS started as processes; requests go to /msg.cgi.</summary>
     sealed class Dev : IDisposable
     {
-        public readonly ProgramHost Host;
-        public readonly CommunicationManager Cm = new CommunicationManager();
+        readonly ProgramHost _dev, _cs;
         public Dev(bool silent = false)
         {
-            Host = new ProgramHost();
-            var args = new List<string> { "--port", Host.Port.ToString(), "--nms", Table };
+            _dev = new ProgramHost();
+            var args = new List<string> { "--port", _dev.Port.ToString(), "--nms", Table };
             if (silent) args.Add("--silent");
-            Host.Start(ProgramHost.Dll("stubs/Device", "Device"), args);
+            _dev.Start(ProgramHost.Dll("stubs/Device", "Device"), args);
+            _cs = NetcoCsDeviceRequestTests.StartCs();
         }
-        public string To(string verb, string data, string prot = "nmsg1p2:") => verb + "/" + prot + "/127.0.0.1:" + Host.Port + "/0/12/" + data;
 
-        public TextTransactionItem Run(string text, string itemOp = null, int maxMs = 5000)
+        /// <summary>JSON request; items as (id, v, idx, iopt); answer (status, error, "id[idx]=v;...").</summary>
+        public (string, string, string) Json(string verb, params (string id, string v, int idx, string iopt)[] items) => Json(verb, "nmsg1p2:", items);
+
+        public (string, string, string) Json(string verb, string prot, params (string id, string v, int idx, string iopt)[] items)
         {
-            var tti = new TextTransactionItem(text);
-            if (itemOp != null) tti.Data[0].ItemOp = itemOp;
-            var sw = Stopwatch.StartNew();
-            var res = Cm.ExecJobSynch(tti);
-            Assert.True(sw.ElapsedMilliseconds < maxMs, text + " took " + sw.ElapsedMilliseconds + " ms");
-            Assert.NotNull(res);
-            return res;
+            string data = string.Join(",", items.Select(i => "{\"id\":\"" + i.id + "\",\"v\":\"" + i.v + "\",\"idx\":" + i.idx + ",\"iopt\":\"" + i.iopt + "\"}"));
+            string body = "{\"verb\":\"" + verb + "\",\"prot\":\"" + prot + "\",\"media\":\"127.0.0.1:" + _dev.Port + "\",\"from\":\"0\",\"to\":\"12\",\"data\":[" + data + "]}";
+            var json = JsonDocument.Parse(NetcoCsDeviceRequestTests.Post(_cs, body).Result).RootElement;
+            var atoms = json.GetProperty("data").EnumerateArray().Select(d =>
+                d.GetProperty("id").GetString() + (d.GetProperty("idx").GetInt32() >= 0 ? "[" + d.GetProperty("idx").GetInt32() + "]" : "") + "=" + d.GetProperty("v").GetString());
+            return (json.GetProperty("status").GetString(), json.GetProperty("error").GetString(), string.Join(";", atoms));
         }
 
-        public string Data(TextTransactionItem res) => string.Join(";", res.Data.Select(d => d.ID + (d.ArrIdx >= 0 ? "[" + d.ArrIdx + "]" : "") + "=" + d.Value));
+        /// <summary>Text request "VERB/nmsg1p2:/media/0/12/data"; the answer line.</summary>
+        public string Text(string verb, string data) => NetcoCsDeviceRequestTests.Post(_cs, verb + "/nmsg1p2:/127.0.0.1:" + _dev.Port + "/0/12/" + data).Result;
 
-        public void Dispose() { Cm.StopWorking(); Host.Dispose(); }
+        public string Media => "127.0.0.1:" + _dev.Port;
+
+        public void Dispose() { _cs.Dispose(); _dev.Dispose(); }
     }
+
+    static (string, string, int, string) Id(string id, string v = "", int idx = -1, string iopt = "") => (id, v, idx, iopt);
 
     [Fact]
     public void Get_of_one_id_and_of_several()
     {
         using var d = new Dev();
-        var res = d.Run(d.To("GET", "1.650"));
-        Assert.Equal(("ok", "12", "0"), (res.Content.status, res.fromdevice, res.todevice));
-        Assert.Equal(@"1.650=\76\31\2E\32", d.Data(res));
-        Assert.Equal(@"1.650=\76\31\2E\32;1.772=\01;9.652=\06", d.Data(d.Run(d.To("GET", "1.650;1.772;9.652"))));
+        Assert.Equal(("ok", "", @"1.650=\76\31\2E\32"), d.Json("GET", Id("1.650")));
+        Assert.Equal(("ok", "", @"1.650=\76\31\2E\32;1.772=\01;9.652=\06"), d.Json("GET", Id("1.650"), Id("1.772"), Id("9.652")));
+        Assert.Equal("GET/norvinia_nmsg1p2:/" + d.Media + @"/12/0/1.650=\76\31\2E\32;1.772=\01", d.Text("GET", "1.650;1.772"));
     }
 
     [Fact]
     public void Set_then_get_shows_the_new_value()
     {
         using var d = new Dev();
-        var res = d.Run(d.To("SET", "1.650=76322E30"));
-        Assert.Equal("ok", res.Content.status);
-        Assert.Equal(@"1.650=\76\32\2E\30", d.Data(res));
-        Assert.Equal(@"1.650=\76\32\2E\30", d.Data(d.Run(d.To("GET", "1.650"))));
+        Assert.Equal(("ok", "", @"1.650=\76\32\2E\30"), d.Json("SET", Id("1.650", "76322E30")));
+        Assert.Equal(("ok", "", @"1.650=\76\32\2E\30"), d.Json("GET", Id("1.650")));
     }
 
     [Fact]
     public void Get_of_an_id_the_device_lacks_answers_the_device_error()
     {
         using var d = new Dev();
-        var res = d.Run(d.To("GET", "1.999"));
-        Assert.Equal("error", res.Content.status);
-        Assert.Equal("4 : ERROR_UNSUPPORTED_ID", res.Content.errorStatus);
-        Assert.Equal("1.999", Assert.Single(res.Data).ID);
+        Assert.Equal(("error", "4 : ERROR_UNSUPPORTED_ID", "1.999="), d.Json("GET", Id("1.999")));
     }
 
     [Fact]
     public void Get_all_returns_every_value_after_the_count()
     {
         using var d = new Dev();
-        var res = d.Run(d.To("SET", "1.3091=01"));
-        Assert.Equal("ok", res.Content.status);
-        Assert.Equal(@"0.1=\00\08;1.256=\4E\56;1.395=\01\02;1.398=\03;1.650=\76\31\2E\32;1.769=\04\05;1.772=\01;1.3090=\00;9.652=\06", d.Data(res));
+        Assert.Equal(("ok", "", @"0.1=\00\08;1.256=\4E\56;1.395=\01\02;1.398=\03;1.650=\76\31\2E\32;1.769=\04\05;1.772=\01;1.3090=\00;9.652=\06"),
+            d.Json("SET", Id("1.3091", "01")));
     }
 
     [Fact]
     public void Array_count_get_item_add_item_and_delete_all()
     {
         using var d = new Dev();
-        Assert.Equal(@"1.3208=\00\02;1.3208[0]=\0A\00\00\01;1.3208[1]=\0A\00\00\02", d.Data(d.Run(d.To("GET", "1.3208"), "array")));
-        Assert.Equal(@"1.3208[1]=\0A\00\00\02", d.Data(d.Run(d.To("GET", "1.3208[1]"))));
-        Assert.Equal(@"1.3208[2]=\0A\00\00\03", d.Data(d.Run(d.To("SET", "1.3208[2]=0A000003"), "array.add")));
-        Assert.Equal(@"1.3208[2]=\0A\00\00\03", d.Data(d.Run(d.To("GET", "1.3208[2]"))));
-        var res = d.Run(d.To("SET", "1.3208[0]="), "array.clear");
-        Assert.Equal("ok", res.Content.status);
-        Assert.Equal(@"1.3208[0]=;1.3208=\00\00", d.Data(res));
-        res = d.Run(d.To("GET", "1.3208[0]"));
-        Assert.Equal("error", res.Content.status);
-        Assert.Equal("11 : ERROR_ARRAY_ERR_INVALID_INDEX", res.Content.errorStatus);
+        Assert.Equal(("ok", "", @"1.3208=\00\02;1.3208[0]=\0A\00\00\01;1.3208[1]=\0A\00\00\02"), d.Json("GET", Id("1.3208", iopt: "array")));
+        Assert.Equal(("ok", "", @"1.3208[1]=\0A\00\00\02"), d.Json("GET", Id("1.3208", idx: 1)));
+        Assert.Equal(("ok", "", @"1.3208[2]=\0A\00\00\03"), d.Json("SET", Id("1.3208", "0A000003", 2, "array.add")));
+        Assert.Equal(("ok", "", @"1.3208[2]=\0A\00\00\03"), d.Json("GET", Id("1.3208", idx: 2)));
+        Assert.Equal(("ok", "", @"1.3208[0]=;1.3208=\00\00"), d.Json("SET", Id("1.3208", "", 0, "array.clear")));
+        Assert.Equal(("error", "11 : ERROR_ARRAY_ERR_INVALID_INDEX", "1.3208[0]="), d.Json("GET", Id("1.3208", idx: 0)));
     }
 
     [Fact]
     public void Ping_wink_restart_and_identity_verbs()
     {
         using var d = new Dev();
-        Assert.Equal(@"1.772=\01", d.Data(d.Run(d.To("PING", ""))));
-        Assert.Equal(@"1.772=\01", d.Data(d.Run(d.To("WINK", ""))));
-        Assert.Equal(@"1.3090=\01", d.Data(d.Run(d.To("RESTART", ""))));
-        var res = d.Run(d.To("IDENTITY", ""));
-        Assert.Equal("ok", res.Content.status);
-        Assert.Equal(@"1.256=\4E\56;1.395=\01\02;1.398=\03;1.769=\04\05;1.650=\76\31\2E\32;9.652=\06;1.772=\01", d.Data(res));
+        Assert.Equal(("ok", "", @"1.772=\01"), d.Json("PING"));
+        Assert.Equal(("ok", "", @"1.772=\01"), d.Json("WINK"));
+        Assert.Equal(("ok", "", @"1.3090=\01"), d.Json("RESTART"));
+        Assert.Equal(("ok", "", @"1.256=\4E\56;1.395=\01\02;1.398=\03;1.769=\04\05;1.650=\76\31\2E\32;9.652=\06;1.772=\01"), d.Json("IDENTITY"));
     }
 
     [Fact]
@@ -117,10 +112,8 @@ public class NmsTests
     {
         using var d = new Dev(silent: true);
         var sw = Stopwatch.StartNew();
-        var res = d.Run(d.To("GET", "1.650", "nmsg1p2:trntmo=500"));
+        Assert.Equal(("error", "timeout", "1.650="), d.Json("GET", "nmsg1p2:trntmo=500", Id("1.650")));
         Assert.True(sw.ElapsedMilliseconds >= 500);
-        Assert.Equal(("error", "timeout"), (res.Content.status, res.Content.errorStatus));
-        Assert.Equal("1.650", Assert.Single(res.Data).ID);
     }
 
     static byte[] Frame(NMSContent c) { var l = new List<byte>(); new NMSFrame(c).GetData(l); return l.ToArray(); }
