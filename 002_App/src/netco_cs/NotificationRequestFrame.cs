@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Norvinia.Protocol;
-using netco.NetcoHelpers;
 
 namespace netco
 {
