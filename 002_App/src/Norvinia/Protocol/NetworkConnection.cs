@@ -39,25 +39,27 @@ namespace Norvinia.Protocol
         /////////////////////////////////////////////////////////////////////
         /// outbound (client) connection: media and protocol from their strings
         public NetworkConnection(string network, string protocol, HandleNetworkConnectionEventDlg connEvHandler)
-            : this(MediaFactory.GetMedia(network), ProtocolFactory.GetProtocol(protocol), connEvHandler)
+            : this(MediaFactory.GetMedia(network), ProtocolFactory.GetProtocol(protocol), connEvHandler, true)
         {
         }
 
         /////////////////////////////////////////////////////////////////////
-        /// inbound connection: the media was accepted by a server
+        /// inbound connection: the media was accepted by a server; it is read
+        /// once the owner has set its callback (SetCallBackHandler), so that
+        /// no command of the client is lost before
         public NetworkConnection(IMediaInterface media, string protocol, HandleNetworkConnectionEventDlg connEvHandler)
-            : this(media, ProtocolFactory.GetProtocol(protocol), connEvHandler)
+            : this(media, ProtocolFactory.GetProtocol(protocol), connEvHandler, false)
         {
         }
 
         /////////////////////////////////////////////////////////////////////
         /// media and protocol made by the caller (Norvinia.Data.Nms1.Device)
         public NetworkConnection(IMediaInterface media, IProtocol protocol)
-            : this(media, protocol, null)
+            : this(media, protocol, null, true)
         {
         }
 
-        private NetworkConnection(IMediaInterface media, IProtocol protocol, HandleNetworkConnectionEventDlg connEvHandler)
+        private NetworkConnection(IMediaInterface media, IProtocol protocol, HandleNetworkConnectionEventDlg connEvHandler, bool readMedia)
         {
             Media = media;
             Protocol = protocol;
@@ -67,7 +69,7 @@ namespace Norvinia.Protocol
             Protocol.SetMediaTraceName(Media.GetUniqueConnectionId());
             Protocol.SetDefaultSendFunction(new TransactionItem.sendData(SendData));
             Protocol.SetCallBackHandler(new IProtocol.ProtocolCallback(ProtocolCallbackHandler));
-            Media.SetEventHandler(new IMediaInterface.eventHandler(MediaEventHandler));
+            if (readMedia) Media.SetEventHandler(new IMediaInterface.eventHandler(MediaEventHandler));
 
             _jobQueue = new TransactionItemProcessingQueue(
                 new TransactionItemProcessingQueue.appJobHandlerDelegate(ExecuteJob),
@@ -86,7 +88,11 @@ namespace Norvinia.Protocol
 
         public int GetJobQueueItemCount() { return _jobQueue.GetItemCount(); }
 
-        public void SetCallBackHandler(HandleReceivedNetTransactionItem handler) { _trnHandler = handler; }
+        public void SetCallBackHandler(HandleReceivedNetTransactionItem handler)
+        {
+            _trnHandler = handler;
+            if (!Media.IsEventHandlerHooked) Media.SetEventHandler(new IMediaInterface.eventHandler(MediaEventHandler));
+        }
 
         /// <summary>
         /// Time allowed for opening the media (-1 or 0: the media's own).
