@@ -11,14 +11,6 @@ namespace Netco.Tests;
 /// </summary>
 public class DeviceLayerTests
 {
-    static ProgramHost Device(bool silent = false)
-    {
-        var h = new ProgramHost();
-        var args = new List<string> { "--port", h.Port.ToString() };
-        if (silent) args.Add("--silent");
-        return h.Start(ProgramHost.Dll("stubs/Device", "Device"), args);
-    }
-
     static TextTransactionItem Run(CommunicationManager cm, string text, int maxMs = 10000)
     {
         var sw = Stopwatch.StartNew();
@@ -50,7 +42,7 @@ public class DeviceLayerTests
         Assert.Equal("10.0.0.1:6001", MediaFactory.GetMedia("10.0.0.1:6001").GetUniqueConnectionId());
         Assert.Equal("127.0.0.1:6002", MediaFactory.GetMedia("localhost:6002").GetUniqueConnectionId());
         Assert.Equal("my-host_2:6003", MediaFactory.GetMedia("my-host_2:6003").GetUniqueConnectionId());
-        Assert.Equal("1.2.3.4:55555", MediaFactory.GetMedia("ip=1.2.3.4").GetUniqueConnectionId());
+        Assert.Equal("127.0.0.2:55555", MediaFactory.GetMedia("ip=127.0.0.2").GetUniqueConnectionId());
         Assert.Equal("sockettcp:127.0.0.1:7", MediaFactory.GetUniqueConnId("sockettcp:ip=127.0.0.1,port=7"));
         Assert.Throws<Exception>(() => MediaFactory.GetMedia("bogus:ip=1"));
 
@@ -63,7 +55,7 @@ public class DeviceLayerTests
     [Fact]
     public void Closed_tcp_media_opens_again()
     {
-        using var dev = Device();
+        using var dev = NetcoCsDeviceRequestTests.Device();
         var m = MediaFactory.GetMedia("127.0.0.1:" + dev.Port);
         m.Open();
         m.Close();
@@ -75,9 +67,9 @@ public class DeviceLayerTests
     [Fact]
     public void Text_form_parses_fields_indexes_and_data()
     {
-        var t = new TextTransactionItem("SET/nmsg1p2/sockettcp:ip=1.2.3.4,port=5/0/12.1/1.650[3]=0A0B;1.651;9.2=/76/31");
+        var t = new TextTransactionItem("SET/nmsg1p2/sockettcp:ip=127.0.0.2,port=5/0/12.1/1.650[3]=0A0B;1.651;9.2=/76/31");
         Assert.Equal(TextTransactionItem.trnType.SET, t.GetTextTransactionItemType());
-        Assert.Equal(("nmsg1p2:", "sockettcp:ip=1.2.3.4,port=5", "0", "12.1"), (t.protocol, t.network, t.fromdevice, t.todevice));
+        Assert.Equal(("nmsg1p2:", "sockettcp:ip=127.0.0.2,port=5", "0", "12.1"), (t.protocol, t.network, t.fromdevice, t.todevice));
         Assert.Equal(new[] { "1.650", "1.651", "9.2" }, t.Data.Select(d => d.ID));
         Assert.Equal(new[] { 3, -1, -1 }, t.Data.Select(d => d.ArrIdx));
         Assert.Equal(new[] { "0A0B", "", "/76/31" }, t.Data.Select(d => d.Value));

@@ -12,16 +12,7 @@ public class NetcoCsDeviceRequestTests
 {
     static readonly string CsDll = ProgramHost.Dll("002_App", "netco_cs");
 
-    internal static ProgramHost StartCs(params string[] extra)
-    {
-        var host = new ProgramHost();
-        var args = new List<string> { "--listener_host_prefix", "http://127.0.0.1", "--port", host.Port.ToString() };
-        args.AddRange(extra);
-        host.Start(CsDll, args, waitForPort: false);
-        Assert.True(ProgramHost.WaitFor(() => host.Output.Contains("Service interface start OK") || host.Process.HasExited, 60000), host.Output);
-        Assert.False(host.Process.HasExited, host.Output);
-        return host;
-    }
+    internal static ProgramHost StartCs(params string[] extra) => NetcoCsStartTests.StartCs(new ProgramHost(), CsDll, extra);
 
     internal static ProgramHost Device(bool silent = false)
     {

@@ -11,7 +11,7 @@ public class NetcoCsStartTests
 
     static ProgramHost StartCs(params string[] extra) => StartCs(new ProgramHost(), CsDll, extra);
 
-    static ProgramHost StartCs(ProgramHost host, string dll, string[] extra, bool withPort = true)
+    internal static ProgramHost StartCs(ProgramHost host, string dll, string[] extra, bool withPort = true)
     {
         var args = new List<string> { "--listener_host_prefix", "http://127.0.0.1" };
         if (withPort) args.AddRange(new[] { "--port", host.Port.ToString() });
