@@ -193,7 +193,7 @@ public class PelviLioControllerTests
         var resp = method == "GET" ? await Get(host, "verb=nosuch") : await Post(host, "nosuch", "");
         Assert.Equal(400, (int)resp.StatusCode);
         var json = JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement;
-        Assert.Equal("API not found: nosuch", json.GetProperty("error").GetString());
+        Assert.Equal("API not found.nosuch", json.GetProperty("error").GetString());
     }
 
     [Fact]

@@ -26,7 +26,7 @@ namespace ControllerApi.Proxy
         public const string Role_ControllerApi = "controller api: ";
         public const string BECAUSE_NOT_MACHED_TO_MEMBER_APP_ID = "the destination '";
         public const string BECAUSE_NOT_MACHED_TO_MEMBER_APP_ID2 = "' is not this member's app id";
-        public const string BAD_REQUEST_INVALID_VERB_API = "API not found: ";
+        public const string BAD_REQUEST_INVALID_VERB_API = "API not found.";
         public const string BAD_REQUEST_INVALID_VERB_API_END = "";
         public const string ContentType_JSON = "application/json; charset=utf-8";
         public const string HeaderKey_NetcoInvokeId = "dfunc";

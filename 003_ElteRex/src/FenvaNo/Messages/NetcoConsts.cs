@@ -46,7 +46,6 @@ public static class ApiMessages
     public const string NmlStatusSuccess = "ok";
     public const string NmlStatusError = "error";
     public const string True = "true";
-    public const string False = "false";
     public const string IchParamInvalidUsernameError = "invalid parameter: username is empty";
     public const string IchParamInvalidNewPasswordError = "invalid parameter: newpassword is empty";
     public const string IchParamErrorChangePassword = "wrong username or password";
