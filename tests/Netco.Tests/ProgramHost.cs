@@ -69,7 +69,13 @@ public sealed class ProgramHost : IDisposable
         throw new TimeoutException("port " + Port + " never answered:\n" + Output);
     }
 
-    public bool WaitForExit(int ms) => Process.WaitForExit(ms);
+    /// <summary>Waits for the exit, then for the rest of its output (WaitForExit(ms) alone does not wait for it).</summary>
+    public bool WaitForExit(int ms)
+    {
+        if (!Process.WaitForExit(ms)) return false;
+        Process.WaitForExit();
+        return true;
+    }
 
     public static bool WaitFor(Func<bool> condition, int ms)
     {
