@@ -420,7 +420,7 @@ namespace Norvinia.Configuration
         {
             if (IsDefined(strKey) && settingsNvc != null)
             {
-                return settingsNvc[strKey];
+                return settingsNvc[strKey] ?? Environment.GetEnvironmentVariable(Definitions.StandardFlexSettingsEnvironmentalPrefix + strKey);
             }
             else return strDefaultValue;
         }
@@ -626,6 +626,8 @@ namespace Norvinia.Configuration
 
         private void LoadSettingsFinal()
         {
+            sysel_data_next_option_stack.Clear();
+            settings_location_next_option_stack.Clear();
             settingsNvc = LoadSettings(settings_source_nvc_in, ref settingsLocationsNvc);
             if (settingsNvc != null)
             {
@@ -752,8 +754,11 @@ namespace Norvinia.Configuration
                         processLocationName = null;
                     }
                     CheckSettings(ref nextSettings);
-                    sysel_data_next_option_stack.Add(nextSettings);
-                    settings_location_next_option_stack.Add(nextLocations);
+                    if (nextSettings != null)
+                    {
+                        sysel_data_next_option_stack.Add(nextSettings);
+                        settings_location_next_option_stack.Add(nextLocations);
+                    }
                 }
                 else
                 {
@@ -846,7 +851,7 @@ namespace Norvinia.Configuration
                 PrintSettingsDebug("MSG:[PROCESSING DEFAULT SINGLE PROVIDED FILE SET INPUT]" + guess_file);
                 PrintSettingsDebug("MSG:[PROV:SPECIFC,OVERRIDE,DEFAULT,JSON]" + (settingsXMLStructSpecDescr == null ? "Setting structure not provided" : "prov."));
                 PrintSettingsDebug("MSG:[PROV:LOCATIONS]" + (data_source_locations == null ? "Setting structure not provided" : "prov."));
-                if (guess_file.IndexOf(Definitions.fsStdConfigFileTag) > 0 || guess_file.IndexOf(Definitions.fsBuildInfoFileTag) > 0)
+                if ((guess_file.IndexOf(Definitions.fsStdConfigFileTag) > 0 || guess_file.IndexOf(Definitions.fsBuildInfoFileTag) > 0) && File.Exists(guess_file))
                 {
                     string maybeFrontendFlatFile = File.ReadAllText(guess_file);
                     if (maybeFrontendFlatFile.IndexOf(Definitions.fsRedirectTag) > -1 &&
@@ -932,7 +937,7 @@ namespace Norvinia.Configuration
                                     try
                                     {
                                         string keyName = (string)keyHB.Key;
-                                        string keyValuePair = (string)keyHB.Value;
+                                        string keyValuePair = keyHB.Value.ToString();
                                         if (intern_settings[keyName] == null)
                                         {
                                             PrintSettingsDebug("SETTING_ADD(" + processLocationName + "):RESERVED_SECTION:" + keyName + "=" + keyValuePair);
@@ -1072,6 +1077,7 @@ namespace Norvinia.Configuration
             if (setAsSettings == true)
             {
                 settingsNvc = myBuildSettings;
+                flagSettingsRefreshed = true;
             }
             return myBuildSettings;
         }
