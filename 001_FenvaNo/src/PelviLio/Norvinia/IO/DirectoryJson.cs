@@ -44,6 +44,11 @@ namespace Norvinia.IO
 
                 foreach (string directory in getDirectories(path))
                 {
+                    if ((System.IO.File.GetAttributes(directory) & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint)
+                    {
+                        continue;
+                    }
+
                     if (!first)
                     {
                         sb.Append(',');
