@@ -56,8 +56,9 @@ namespace Norvinia.Diagnostics
 
             System.Diagnostics.Process proc = System.Diagnostics.Process.Start(start);
             processId = proc.Id;
+            System.Threading.Tasks.Task<string> errTask = proc.StandardError.ReadToEndAsync();
             string output = proc.StandardOutput.ReadToEnd();
-            string err = proc.StandardError.ReadToEnd();
+            string err = errTask.Result;
             if (err != null && err.Length > 0) { Trace.Error(err); }
             proc.WaitForExit();
             retVal = proc.ExitCode;
@@ -135,7 +136,7 @@ namespace Norvinia.Diagnostics
             // Return value can be read only after process terminates
             // synch, waiting for exit..
             if (!process.HasExited){ process.WaitForExit(20000); }
-            if (!process.HasExited){ Trace.Warn("Forced termination..."); }
+            if (!process.HasExited){ Trace.Warn("Forced termination..."); try { process.Kill(); process.WaitForExit(); } catch (Exception) { } }
             // Return code only if exited
             if (process.HasExited)
             {
@@ -183,10 +184,10 @@ namespace Norvinia.Diagnostics
             start.WindowStyle = ProcessWindowStyle.Hidden;
             start.FileName = ExeAndDirectories.GetComSpecContent();
             start.Arguments = "/C " + command;
-            start.RedirectStandardOutput = true;
+            start.RedirectStandardOutput = !shellExec;
             start.CreateNoWindow = true;
             start.UseShellExecute = shellExec;
-            start.StandardOutputEncoding = System.Text.Encoding.ASCII;
+            if (!shellExec) { start.StandardOutputEncoding = System.Text.Encoding.ASCII; }
             process.StartInfo = start;
             process.EnableRaisingEvents = true;
             process.Exited += new EventHandler(_sysCmdProcessExited);
@@ -216,9 +217,9 @@ namespace Norvinia.Diagnostics
 
             if (startSuccess)
             {
-                process.BeginOutputReadLine();
+                if (!shellExec) { process.BeginOutputReadLine(); }
                 // Synch
-                process.WaitForExit(10000);
+                if (process.WaitForExit(10000)) { process.WaitForExit(); }
                 processId = -1;
             }
 
@@ -282,12 +283,12 @@ namespace Norvinia.Diagnostics
             process = new System.Diagnostics.Process();
             process.StartInfo.RedirectStandardOutput = true;
             process.StartInfo.RedirectStandardError = true;
+            process.StartInfo.RedirectStandardInput = true;
 
             process.StartInfo.FileName = executable;
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.Arguments = parameters;
             process.StartInfo.CreateNoWindow = createNoWindow;
-            process.EnableRaisingEvents = true;
             process.StartInfo.WorkingDirectory = workingDirectory;
 
             Trace.Info("Starting CLI command execution  " + executable + " with params: " + parameters);
@@ -311,6 +312,7 @@ namespace Norvinia.Diagnostics
 
                 // On process exit
                 process.Exited += new EventHandler(_onProcessExited);
+                process.EnableRaisingEvents = true;
                 startSuccess = true;
             }
             catch (System.Exception e)
@@ -326,7 +328,6 @@ namespace Norvinia.Diagnostics
             {
                 _processExitTimeUTC = System.DateTime.Now;
                 _processStartTimeUTC = _processExitTimeUTC;
-                syncProcessPending = true;
                 Trace.Info("Successfull process start.");
             }
 
@@ -416,7 +417,7 @@ namespace Norvinia.Diagnostics
             while (IsRunning())
             {
                 System.Threading.Thread.Sleep(1);
-                if ((System.DateTime.Now.Subtract(t).TotalMilliseconds > timeoutMs)) { retVal = false; }
+                if ((System.DateTime.Now.Subtract(t).TotalMilliseconds > timeoutMs)) { retVal = false; break; }
             }
             Trace.Info("Killed: " + retVal.ToString() );
             return retVal;
