@@ -107,7 +107,11 @@ namespace Norvinia.Configuration
                 }
             }
 
-            if (cfgWorkingDirNonRelative.Length > 0)
+            if (System.IO.Path.IsPathRooted(cfgWorkingDirNonRelative))
+            {
+                currentDirFull = cfgWorkingDirNonRelative;
+            }
+            else if (cfgWorkingDirNonRelative.Length > 0)
             {
                 currentDirFull = currentDirFull + OSExpert.GetPathSeparator() + cfgWorkingDirNonRelative;
             }
@@ -132,7 +136,7 @@ namespace Norvinia.Configuration
                     {
                         ret = friendlyName;
                     }
-                    if (numbers.Trim().IndexOf(versionNumber.Trim()) == 0)
+                    if (ret.Length == 0 && numbers.Trim().IndexOf(versionNumber.Trim()) == 0)
                     {
                         ret = friendlyName;
                     }
