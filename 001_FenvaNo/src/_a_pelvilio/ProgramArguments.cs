@@ -435,7 +435,7 @@ namespace Norvinia.Configuration
                 // Parse KV & check CSV for keys with many values
                 if (prevWord.StartsWith("-/"))
                 {
-                    AddOrReplaceCSVKV(switchValues, prevWord, prevWord.Substring(3).ToLower(), val);
+                    AddOrReplaceCSVKV(switchValues, prevWord, prevWord.Substring(2).ToLower(), val);
                 }
                 else
                 if (prevWord.StartsWith("--"))
