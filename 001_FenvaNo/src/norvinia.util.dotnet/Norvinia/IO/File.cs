@@ -184,7 +184,7 @@ namespace Norvinia.IO
                 if (Lido <= 0) break;
                 destWriter.Write(array, 0, Lido);
             }
-            while (Lido >= 10240);
+            while (Lido > 0);
 
             f.Close();
             destWriter.Close();
