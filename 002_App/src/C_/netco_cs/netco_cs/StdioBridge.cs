@@ -200,6 +200,8 @@ namespace App.Pipes
 
 			_settings.C("out_tags", "");
 
+			outputStream = System.Console.OpenStandardOutput();
+
 			string fn1 = _settings.C("_boot_txt_file", "");
 
 			if (fn1.Length > 0)
@@ -352,12 +354,25 @@ namespace App.Pipes
 
 							global::Messaging.Logger.H("read byte:" + readLine2.Length.ToString() + " chars,process start");
 							
-							Engine.A(p1, readLine2,new  ScriptRunner.ScriptCallback(this.OnScript));
+							try
+							{
+								Engine.A(p1, readLine2,new  ScriptRunner.ScriptCallback(this.OnScript));
+							}
+							catch (System.Threading.ThreadAbortException) { throw; }
+							catch (Exception ex)
+							{
+								global::Messaging.Logger.H("process error:" + ex.Message);
+							}
 						}
 					} while (continueRunning);
 				}
 			} 
-			catch (Exception) { }
+			catch (Exception ex)
+			{
+				global::Messaging.Logger.H("read stdin loop ended:" + ex.Message);
+
+				continueRunning = false;
+			}
 		}
 		
 		public override IJob NextJob()
@@ -475,7 +490,7 @@ namespace App.Pipes
 
 				global::Messaging.Logger.H("wrote" + strIn);
 
-				this.WriteToStream(p.OutputStream, str);
+				this.WriteToStream(p.OutputStream ?? outputStream, str);
 
 				p = null;
 			}
