@@ -353,6 +353,10 @@ namespace CommandArguments
                 if (!Handshake(connection))
                 {
                     error = StringTable.GetString1134();
+                    if (!keepOpen)
+                    {
+                        connection.Close2();
+                    }
                     return false;
                 }
             }
@@ -393,6 +397,10 @@ namespace CommandArguments
                         else if (header.StartsWith(StringTable.GetString1138()))
                         {
                             error = StringTable.GetString1139();
+                            if (!keepOpen)
+                            {
+                                connection.Close2();
+                            }
                             return false;
                         }
                     }
@@ -581,7 +589,12 @@ namespace CommandArguments
             _netConnection.SendRequest(request);
             _netConnection.RunListenOn(false);
 
-            foreach (Reply reply in ((Response)request.waitResponse()).Items)
+            Response response = (Response)request.waitResponse();
+            if (response == null)
+            {
+                throw new TimeoutException(StringTable.GetString1125());
+            }
+            foreach (Reply reply in response.Items)
             {
                 if (reply.GetMessage().Command == Messaging.Message.CommandType.VALUE)
                 {
