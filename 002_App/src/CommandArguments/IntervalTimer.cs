@@ -67,9 +67,10 @@ namespace CommandArguments {
         public void SetInterval(int interval) { ChangeInterval(interval); }
         protected virtual void OnElapsed(ElapsedEventArgs2 args)
         {
-            if (Elapsed != null)
+            ElapsedHandler handler = Elapsed;
+            if (handler != null)
             {
-                Elapsed(this, args);
+                handler(this, args);
             }
         }
         protected void WriteTrace(string msgStr)
@@ -117,14 +118,14 @@ namespace CommandArguments {
                 threadShouldExit.WaitOne(_interval, false);
                 DateTime now = DateTime.Now;
                 if ((now.Subtract(_comparisonTime).TotalMilliseconds >= _interval)
-                    && _enabled)
+                    && _enabled && _timerThread == System.Threading.Thread.CurrentThread)
                 {
                     WriteTrace(StringTable.CachedString1025());
                     _comparisonTime = now;
                     ElapsedEventArgs2 timerEvent = new ElapsedEventArgs2();
                     OnElapsed(timerEvent);
                 }
-            } while (_enabled);
+            } while (_enabled && _timerThread == System.Threading.Thread.CurrentThread);
             WriteTrace(StringTable.CachedString1026()
               + DateTime.Now.Subtract(_comparisonTime).TotalMilliseconds.ToString(StringTable.GetString326()));
             threadIsDead.Set();
@@ -647,7 +648,14 @@ namespace CommandArguments {
     public static int ParseIntWithDefault(string value, int fromBase)
     {
       int res = 0;
-      int.TryParse(value.Trim(), out res);
+      try
+      {
+        res = Convert.ToInt32(value.Trim(), fromBase);
+      }
+      catch (Exception)
+      {
+        res = 0;
+      }
       return res;
     }
 
