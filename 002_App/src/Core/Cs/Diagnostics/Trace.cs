@@ -479,6 +479,12 @@ namespace Norvinia.Diagnostics
 					System.Threading.Thread.Sleep(1);
 				}
 			}
+			_queueMutex.WaitOne();
+			foreach(string s in _queue)
+				if(s.IndexOf(cFlushImmediately) != 0)
+					_writequeue.Add(s);
+			_queue.Clear();
+			_queueMutex.ReleaseMutex();
 			_WriteFlush();
 		}
 
@@ -487,6 +493,7 @@ namespace Norvinia.Diagnostics
 			if(_writerTh ==null)
 			{
 				_writerTh = new System.Threading.Thread(Writer);
+				_writerTh.IsBackground = true;
 				_writerTh.Start();
 			}
 		}
