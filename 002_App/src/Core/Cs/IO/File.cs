@@ -121,7 +121,7 @@ namespace Norvinia.IO
 		/// <returns>The directory, without the "file:" prefix</returns>
 		public static string GetAsmDirectoryName()
 		{
-			string asmLoc=Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+			string asmLoc=Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 			if(asmLoc.StartsWith(@"file:\"))
 			{
 				asmLoc=asmLoc.Remove(0,6);
