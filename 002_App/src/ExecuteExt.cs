@@ -45,9 +45,9 @@ namespace Norvinia.Diagnostics
 	    /// that the process has ended.
 	    /// </summary>
         public delegate void ProcessOutputHandler(bool running, string s);
-        static ProcessOutputHandler _processOutputHandler;
+        ProcessOutputHandler _processOutputHandler;
     
-        static ProcessOutputHandler _processStderrOutputHandler;
+        ProcessOutputHandler _processStderrOutputHandler;
 	    
 	    public void SetProcessOutputHandler(ProcessOutputHandler evHandler)
 	    {
@@ -82,8 +82,9 @@ namespace Norvinia.Diagnostics
             Process p = Process.Start(pi);
             _processId = p.Id;
 
+            var errTask = p.StandardError.ReadToEndAsync();
             string val = p.StandardOutput.ReadToEnd();
-            string errval = p.StandardError.ReadToEnd();
+            string errval = errTask.Result;
 
             int ec = p.ExitCode;
             _processId = -1;
@@ -251,10 +252,12 @@ namespace Norvinia.Diagnostics
             si.WindowStyle = ProcessWindowStyle.Hidden;
             si.FileName = "cmd.exe";
             si.Arguments = "/C " + command;
-            si.RedirectStandardOutput = true;
+            si.RedirectStandardOutput = !shellExec;
             si.CreateNoWindow = true;
             si.UseShellExecute = shellExec;
-            si.StandardOutputEncoding = System.Text.Encoding.ASCII;
+            if (!shellExec) {
+                si.StandardOutputEncoding = System.Text.Encoding.ASCII;
+            }
             p.StartInfo = si;
 
             p.EnableRaisingEvents = true;
@@ -282,8 +285,12 @@ namespace Norvinia.Diagnostics
 
 
             if (started) {
-                p.BeginOutputReadLine();
-                p.WaitForExit(10*1000);
+                if (!shellExec) {
+                    p.BeginOutputReadLine();
+                }
+                if (p.WaitForExit(10*1000)) {
+                    p.WaitForExit();
+                }
                 _processId = -1;
             }
             _stopTime = DateTime.Now;
@@ -364,6 +371,7 @@ namespace Norvinia.Diagnostics
 
             _userProcess = new Process();
 
+            _userProcess.StartInfo.RedirectStandardInput = true;
             _userProcess.StartInfo.RedirectStandardOutput = true;
             _userProcess.StartInfo.RedirectStandardError = true;
             _userProcess.StartInfo.FileName = executable;
@@ -558,6 +566,11 @@ namespace Norvinia.Diagnostics
 
         protected void _onProcessExited(object sender, System.EventArgs e)
         {
+            try {
+                _userProcess.WaitForExit();
+            }
+            catch (System.Exception ) {
+            }
             _extProcessRunning = false;
             _stopTime = DateTime.Now;
             Trace.Info("::Ext process exit, runtime " + this.GetRunTime().TotalMilliseconds.ToString("F1") + " ms");
