@@ -39,34 +39,50 @@ namespace Norvinia.DateAndTime
         }
         public bool bIsWeekendDay(DateTime dt)
         {
-            Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture("fi-FI");
-            if (dt.DayOfWeek == DayOfWeek.Saturday || dt.DayOfWeek == DayOfWeek.Sunday)
+            CultureInfo ciPrevCulture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("fi-FI");
+            try
             {
-                return true;
+                if (dt.DayOfWeek == DayOfWeek.Saturday || dt.DayOfWeek == DayOfWeek.Sunday)
+                {
+                    return true;
+                }
+                return false;
             }
-            return false;
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = ciPrevCulture;
+            }
         }
         public int GetDayOfWeekIndex(DateTime dt)
         {
-            Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture("fi-FI");
-            switch (dt.DayOfWeek)
+            CultureInfo ciPrevCulture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("fi-FI");
+            try
             {
-                case DayOfWeek.Monday:
-                    return 0;
-                case DayOfWeek.Tuesday:
-                    return 1;
-                case DayOfWeek.Wednesday:
-                    return 2;
-                case DayOfWeek.Thursday:
-                    return 3;
-                case DayOfWeek.Friday:
-                    return 4;
-                case DayOfWeek.Saturday:
-                    return 5;
-                case DayOfWeek.Sunday:
-                    return 6;
-                default:
-                    return 0;
+                switch (dt.DayOfWeek)
+                {
+                    case DayOfWeek.Monday:
+                        return 0;
+                    case DayOfWeek.Tuesday:
+                        return 1;
+                    case DayOfWeek.Wednesday:
+                        return 2;
+                    case DayOfWeek.Thursday:
+                        return 3;
+                    case DayOfWeek.Friday:
+                        return 4;
+                    case DayOfWeek.Saturday:
+                        return 5;
+                    case DayOfWeek.Sunday:
+                        return 6;
+                    default:
+                        return 0;
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = ciPrevCulture;
             }
         }
 
