@@ -385,7 +385,7 @@ namespace Norvinia.Data
                         status = true;
                     break;
                 case "id":
-                     if (ParseInt(val) >= ParseInt(min) && ParseInt(val) <= ParseInt(max))
+                     if (LinearFunc.ParseDouble(val.Trim(), 0) >= LinearFunc.ParseDouble(min.Trim(), 0) && LinearFunc.ParseDouble(val.Trim(), 0) <= LinearFunc.ParseDouble(max.Trim(), 0))
                         status = true;                    
                     break;
                 case "ih":
