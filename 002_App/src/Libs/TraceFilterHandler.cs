@@ -889,7 +889,7 @@ namespace App.Messages.Requests
 				loRequest.operation = StringTable.CachedString763();
 				loRequest.c(req_devid);
 				TransactionData cmdNode = new TransactionData(StringTable.StringAt688(), vRequest);
-				cmdNode.TrnTimeoutMs = req_devid;
+				cmdNode.TrnTimeoutMs = req_dev_timeoutms;
 				cmdNode.TranspFrameEndTmoMs = req_dev_timeoutms;
 				loRequest.Data.Add(cmdNode);
 				Logger.H(StringTable.aBU() + vRequest + StringTable.GetString21());
