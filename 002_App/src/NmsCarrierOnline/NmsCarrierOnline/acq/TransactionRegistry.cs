@@ -141,7 +141,10 @@ namespace Messaging
 			Boolean found = false;
 
 			_datamutex.WaitOne();
-			Transaction pFound = Find(delegate (Transaction d, int iIdx)
+			Transaction pFound = null;
+			try
+			{
+			pFound = Find(delegate (Transaction d, int iIdx)
 			{
 				if (isAck && rcvdReqId == d.expectedAckReqId)
 				{
@@ -202,7 +205,11 @@ namespace Messaging
 					pFound.ProcessReply(msg);
 				}
 			}
-			_datamutex.ReleaseMutex();
+			}
+			finally
+			{
+				_datamutex.ReleaseMutex();
+			}
 
 			if (pFound == null)
 			{
