@@ -178,8 +178,8 @@ namespace Norvinia.Data.Nms1
 
         public static UInt16 GetArrayItemCount(NetworkConnection conn, NMSAddress fromA, NMSAddress toA, NMSValueID id)
         {
-            NMSGetValueRequest req = new NMSGetValueRequest(fromA, toA, id);
-            NMSResponse resp = runJob(req, conn);
+            NMSParameter param = new NMSParameterArrayCmd((byte)ACMD_ID.ACMD_GetItemCount);
+            NMSResponse resp = runSvJob(param, conn, fromA, toA, id);
             return GetUInt16Response(resp);
         }
 
