@@ -1013,7 +1013,11 @@ namespace Norvinia.Protocol
                 {
                     Trace.Debug("CommMgr.TimerCB: INACTIVITY ( autoclose_tmo_ms=" + this.AutoCloseInactTmoMsec + " ms) closing " + ip);
 
-                    NetworkConnection net = (NetworkConnection)_dNetworkConnection[ip];
+                    NetworkConnection net = null;
+                    lock (networkDictionaryLock)
+                    {
+                        _dNetworkConnection.TryGetValue(ip, out net);
+                    }
 
                     if (net != null)
                     {
@@ -1039,10 +1043,13 @@ namespace Norvinia.Protocol
             // first do the thread context yield so new work queue items get posted
             this.jobQueue.WaitForAllDone();
 
-            foreach (KeyValuePair<string, NetworkConnection> entry in _dNetworkConnection)
+            lock (networkDictionaryLock)
             {
-                NetworkConnection net = entry.Value;
-                iWorkQueueItemCount += net.GetJobQueueItemCount();
+                foreach (KeyValuePair<string, NetworkConnection> entry in _dNetworkConnection)
+                {
+                    NetworkConnection net = entry.Value;
+                    iWorkQueueItemCount += net.GetJobQueueItemCount();
+                }
             }
 
             Trace.Debug("CommMgr.WaitAllDone( " + bAndStopWorking + "). Jobs in progress = " + iWorkQueueItemCount.ToString());
@@ -1051,10 +1058,13 @@ namespace Norvinia.Protocol
             do
             {
                 iWorkQueueItemCount = 0;
-                foreach (KeyValuePair<string, NetworkConnection> entry in _dNetworkConnection)
+                lock (networkDictionaryLock)
                 {
-                    NetworkConnection net = entry.Value;
-                    iWorkQueueItemCount += net.GetJobQueueItemCount();
+                    foreach (KeyValuePair<string, NetworkConnection> entry in _dNetworkConnection)
+                    {
+                        NetworkConnection net = entry.Value;
+                        iWorkQueueItemCount += net.GetJobQueueItemCount();
+                    }
                 }
 
                 // greedy busy waiting, well give it at least a bit of wait ...
@@ -1205,13 +1215,16 @@ namespace Norvinia.Protocol
                 ttiReq.Content.TrnDurationMs = tti.Content.TrnDurationMs;
 
                 // remember the last transaction per connection
-                if (_dLastTransactions.ContainsKey(uniqNetId))
+                lock (_dLastTransactions)
                 {
-                    _dLastTransactions[uniqNetId] = ttiReq;
-                }
-                else
-                {
-                    _dLastTransactions.Add(uniqNetId, ttiReq);
+                    if (_dLastTransactions.ContainsKey(uniqNetId))
+                    {
+                        _dLastTransactions[uniqNetId] = ttiReq;
+                    }
+                    else
+                    {
+                        _dLastTransactions.Add(uniqNetId, ttiReq);
+                    }
                 }
 
                 // ALWAYS ! tell it has a response and provide the result string
