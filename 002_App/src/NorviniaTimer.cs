@@ -132,14 +132,14 @@ namespace Norvinia.DateAndTime
                 DateTime dt = DateTime.Now;
                 
                 TimeSpan elapsedTs = dt.Subtract(_comparisonTime);
-                if (elapsedTs.TotalMilliseconds >= _interval) {
+                if (elapsedTs.TotalMilliseconds >= _interval && _timerThread == System.Threading.Thread.CurrentThread) {
                     CommonTimerTrace("TimerThread() event TRIGGERED");
                     _comparisonTime = dt;
                     ElapsedEventArgs args = new ElapsedEventArgs();
                     OnTimerElapsed(args);
                 }
 
-            } while (_enabled);
+            } while (_enabled && _timerThread == System.Threading.Thread.CurrentThread);
 
             CommonTimerTrace("TimerThread() exits at " + DateTime.Now.Subtract(_comparisonTime).TotalMilliseconds.ToString("F0"));
             threadIsDead.Set();
@@ -162,6 +162,7 @@ namespace Norvinia.DateAndTime
                         this.ResetTiming();
                         // New timer thread every time
                         _timerThread = new System.Threading.Thread(new System.Threading.ThreadStart(TimerThread));
+                        _timerThread.IsBackground = true;
                         _timerThread.Start();
                     }
                     else {
@@ -171,6 +172,14 @@ namespace Norvinia.DateAndTime
                     }
                 }
             }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) {
+                SetEnabled(false);
+            }
+            base.Dispose(disposing);
         }
     }
 }
