@@ -22,6 +22,10 @@ public static class WsJson
     public static WsEnvelope Decode(string json)
         => JsonSerializer.Deserialize<WsEnvelope>(json, Options) ?? throw new JsonException("empty json");
 
+    private static readonly JsonElement NullPayload = JsonDocument.Parse("null").RootElement.Clone();
+
     public static string Encode(WsEnvelope msg)
-        => JsonSerializer.Serialize(msg, Options);
+        => JsonSerializer.Serialize(msg.Payload.ValueKind == JsonValueKind.Undefined
+            ? new WsEnvelope { Type = msg.Type, Topic = msg.Topic, Payload = NullPayload }
+            : msg, Options);
 }
