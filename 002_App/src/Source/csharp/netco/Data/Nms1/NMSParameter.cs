@@ -154,10 +154,16 @@ namespace Norvinia.Data.Nms1
                     data[0] = Convert.ToByte(TypeConverter.FlexParseBoolean(param));
                     break;
                 case ParameterType.UINT8:
-                case ParameterType.INT8:
                 case ParameterType.BYTE:
+                    ushort val0 = TypeConverter.StrictParseUint16(param, out howGo);
+                    if (val0 > byte.MaxValue)
+                        howGo = false;
+                    else
+                        data[0] = (byte)val0;
+                    break;
+                case ParameterType.INT8:
                     int val = TypeConverter.StrictParseSint8(param, out howGo);
-                    data[0] = Convert.ToByte(val);
+                    data[0] = unchecked((byte)(sbyte)val);
                     break;
                 case ParameterType.UINT16:
                 case ParameterType.WORD:
