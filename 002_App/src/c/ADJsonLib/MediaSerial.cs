@@ -254,7 +254,7 @@ namespace App.Pipes
 
         if (value == StringTable.GetString94() || value == StringTable.CachedString831())
         {
-          _serialPort.StopBits = StopBits.None;
+          _serialPort.StopBits = StopBits.One; // SerialPort does not accept StopBits.None
           flag = true;
         }
         else
