@@ -26,6 +26,7 @@ namespace App.Messages {
 
 
         private object _addNewTransactionLock = new object();
+        private object _processTransactionLock = new object();
 
         private int _cfgTrnTimeoutMs = cDefaultTransactionTimeoutMs;
         private int _cfgErrorFrameHandleMode;
@@ -224,6 +225,7 @@ namespace App.Messages {
 
             TransactionMeta callTrn = (TransactionMeta)Metadata;
 
+            lock (_processTransactionLock) {
             lock (_addNewTransactionLock) {
                 _InternalTrnList.Add(req);
             }
@@ -261,6 +263,7 @@ namespace App.Messages {
                         newTrn.DoneOK = true;
                     }
                 }
+            }
             }
 
             return responseTrn;
@@ -579,12 +582,14 @@ namespace App.Messages {
             Messaging.Logger.Trace(StringTable.GetString2433() + GetProtocolName() + StringTable.GetString2436());
             SendFrame((object)sendResp, null, sendResp);
 
-            rq.AddrFromAsString = rf.GetRoute().GetFrom().ToString();
-            rq.AddrToAsString = rf.GetRoute().GetTo().ToString();
+            if (rq != null) {
+                rq.AddrFromAsString = rf.GetRoute().GetFrom().ToString();
+                rq.AddrToAsString = rf.GetRoute().GetTo().ToString();
 
-            _upstreamContent.Add(rf);
-            BuildTransactionResult(null, false, _upstreamContent, rq, true, StringTable.GetString5());
-            _upstreamContent.Clear();
+                _upstreamContent.Add(rf);
+                BuildTransactionResult(null, false, _upstreamContent, rq, true, StringTable.GetString5());
+                _upstreamContent.Clear();
+            }
 
             if (rq != null) {
                 RaiseTransactionEvent(LinkSettings.TransactionEvent.RECEIVE_TRN_ITEM, rq);
