@@ -15,7 +15,7 @@ public static class ConfigExtensions
     public static Dictionary<string, string> GetSwitchMappings(IEnumerable<string>? keys = null, string section = "ThisService")
     {
         return (keys ?? DefaultSwitchMappingKeys)
-            .ToDictionary(k => "--" + k, k => section + ":" + k);
+            .ToDictionary(k => "--" + k.TrimStart('-'), k => section + ":" + k.TrimStart('-'));
     }
 
     public static IEnumerable<KeyValuePair<string, string>> GetEnvPrefixOverrides(string prefix = "env_")
@@ -57,8 +57,8 @@ public static class ConfigExtensions
 
         var newUrl = new UriBuilder(uri) { Port = port }.Uri.ToString();
 
-        // 4) Escribimos la URL reconstruida como si viniera de --ThisService:Services:<nombre>_url
+        // 4) Escribimos la URL reconstruida como si viniera de --ThisService:Services:<nombre>:url
         yield return new KeyValuePair<string,string>(
-            $"ThisService:Services:{svc.Key}_url", newUrl);
+            $"ThisService:Services:{svc.Key}:url", newUrl);
     }
 }
