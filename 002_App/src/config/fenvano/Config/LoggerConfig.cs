@@ -50,7 +50,7 @@ public static class LoggerConfig
         //------------------------------------------------------------
         // Hay #-S → buscamos el mayor seq existente y devolvemos +1
         //------------------------------------------------------------
-        int maxSeq = Directory.EnumerateFiles(dir, $"{baseName}-{date}.*{ext}")
+        int maxSeq = Directory.EnumerateFiles(dir, $"{baseName}-{date}-*{ext}")
             .Select(f =>
             {
                 var core = Path.GetFileNameWithoutExtension(f); // sin la extensión
