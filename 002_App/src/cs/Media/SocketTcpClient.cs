@@ -49,6 +49,7 @@ namespace Norvinia.Media
             if(!this.IsOpen())
             {
                 clientSocket = connectedSocket;
+                tcpclnt = new TcpClient(); // a closed client can't be reused
                 tcpclnt.Client = clientSocket;
 
                 bPortOpen = true;
@@ -117,7 +118,7 @@ namespace Norvinia.Media
 
         protected override void SetReadingTimeoutImpl(int timeOutMs)
         {
-            iPollTimeOutUs = timeOutMs;
+            iPollTimeOutUs = timeOutMs * 1000;
         }
 
         protected override void SetWritingTimeoutImpl(int timeOutMs)
