@@ -179,11 +179,15 @@ namespace Norvinia.Protocol
                 if (this.appJHFunc != null) {
                     Trace.Debug("-------- next text job  (TextTrnProcQueue  #" + args.queueItem.GetWorkQueueId()+" ) ------");
 				    Trace.Info("TextTrnProcQueue.DoWork: about to execute #"+args.queueItem.GetWorkQueueId());
+                    try
+                    {
                     DateTime dt1 = DateTime.Now;
                     this.appJHFunc(args.queueItem.GetWorkQueueId(), args.queueItem);
                     DateTime dt2 = DateTime.Now;
                     Trace.Info("TextTrnProcQueue.DoWork: executed #" + args.queueItem.GetWorkQueueId() + " in " + dt2.Subtract(dt1).TotalMilliseconds.ToString("F0") + " ms");
-
+                    }
+                    finally
+                    {
                     lock (_pqTextTransactionItems)
                     {
                         if ( _pqTextTransactionItems.GetQueueSize() == 0) {
@@ -192,6 +196,7 @@ namespace Norvinia.Protocol
                         } else {
                             _mrevIsAllDone.Reset();
                         }
+                    }
                     }
                 }
             }
