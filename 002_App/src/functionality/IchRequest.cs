@@ -157,11 +157,13 @@ namespace netco
         /// <summary> This routine will re-route the original dst application, based on registrations or settings. </summary>
 		public bool ReRouteDestination(string incomingName, ref string resolvedDest) {
             resolvedDest = "";
+            lock (_dDynamicRegistrants) {
             foreach (KeyValuePair<string, DynamicRegistrant> pair in _dDynamicRegistrants) {
                 if (pair.Key == incomingName) {
                     resolvedDest = pair.Value.ProtocolAndPort;
                     return true;
                 }
+            }
             }
             resolvedDest = FlatSettings.access.GetSetting(incomingName + "_remap_dst", "");
 			if (resolvedDest.Length > 0)
@@ -225,7 +227,7 @@ namespace netco
             if (!string.IsNullOrEmpty(valueOut)) CommonStringReplacement(ref valueOut); // replace possible '{!remap_ucommon!}'
             if (actionType == "file") {
                 string baseFolder;
-                if (valueOut.StartsWith("\\\\") || valueOut.Substring(1, 1) == ":") {
+                if (valueOut.StartsWith("\\\\") || (valueOut.Length > 1 && valueOut.Substring(1, 1) == ":")) {
                     baseFolder = valueOut;
                     valueOut += urlPath.Substring(matchStart.Length).Replace("/", "\\");
                 } else {
