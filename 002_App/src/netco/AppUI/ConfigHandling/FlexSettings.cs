@@ -468,9 +468,16 @@ namespace Norvinia.Configuration
         public List<string> GetKeywordList()
         {
             List<string> keywordList = new List<string>();
-            foreach (string key in _settingsCollection)
+            if (_isSettingsReadDone == false)
             {
-                keywordList.Add(key);
+                RefreshSettings();
+            }
+            if (_settingsCollection != null)
+            {
+                foreach (string key in _settingsCollection)
+                {
+                    keywordList.Add(key);
+                }
             }
             return keywordList;
         }
@@ -607,6 +614,8 @@ namespace Norvinia.Configuration
 
         private void ReadSettings()
         {
+            _listOfNextSettings.Clear();
+            _listOfNextLocations.Clear();
             _settingsCollection = ProcessRedirectSettings(_firstCollection, ref _settingsLocations);
             if (_settingsCollection != null)
             {
@@ -682,7 +691,7 @@ namespace Norvinia.Configuration
                 returned = new NameValueCollection(initialNVC);
                 int depth = MAX_DEPTH_OF_REDIRECTION;
                 string redirectLocation = string.Empty;
-                while ((!String.IsNullOrEmpty(returned[REDIRECT_SETTING_NAME]))&&(depth>0))
+                while ((returned != null)&&(!String.IsNullOrEmpty(returned[REDIRECT_SETTING_NAME]))&&(depth>0))
                 {
                     depth--;
                     redirectLocation = returned[REDIRECT_SETTING_NAME];
@@ -930,7 +939,9 @@ namespace Norvinia.Configuration
                 {
                     foreach (XmlNode xNode in XNode1.ChildNodes)
                     {
-                        if (xNode.Attributes != null)
+                        if ((xNode.Attributes != null)
+                            && (xNode.Attributes[settingsDescr.keyName] != null)
+                            && (xNode.Attributes[settingsDescr.valueName] != null))
                         {
                             s.Add(
                                 xNode.Attributes[settingsDescr.keyName].Value,
