@@ -68,7 +68,7 @@ namespace Norvinia.Protocol
       }
       else
       {
-        _indexIn = 0;
+        _indexIn = (b == _byteBuf[0]) ? 1 : 0;
       }
       return false;
     }
