@@ -10,10 +10,10 @@ namespace ElteRex.Services
 
 			Dictionary<string, object> map = new()
 			{
-				[net.er.de()] = http.Request.Query.TryGetValue(net.er.de(), out var compId) ? compId.ToString() : net.er.Zv(),
+				[net.er.de()] = http != null && http.Request.Query.TryGetValue(net.er.de(), out var compId) ? compId.ToString() : net.er.Zv(),
 				[net.er.j()] = Environment.ProcessId,
 				[net.er.n()] = net.er.hx(),
-				[net.er.u()] = http.Request.Query.TryGetValue(net.er.u(), out var appName) ? appName.ToString() : net.er.Zv(),
+				[net.er.u()] = http != null && http.Request.Query.TryGetValue(net.er.u(), out var appName) ? appName.ToString() : net.er.Zv(),
 
 				[net.er.hx()] = net.er.iI(),
 				[net.er.ad()] = net.er.Zv(),
@@ -31,7 +31,7 @@ namespace ElteRex.Services
 
 				[net.er.fq()] = FenvaNo.Info.AppInfo.StartTime.ToString(net.er.dg()),
 				[net.er.ed()] = DateTimeOffset.UtcNow.ToString(net.er.dg()),
-				[net.er.ha()] = http.Items[net.er.hj()]?.ToString() ?? http.Connection.RemoteIpAddress?.ToString() ?? ya.yy.QB()
+				[net.er.ha()] = http?.Items[net.er.hj()]?.ToString() ?? http?.Connection.RemoteIpAddress?.ToString() ?? ya.yy.QB()
 			};
 
 			var map2 = map;
