@@ -281,7 +281,7 @@ namespace Norvinia.Data
         {
             int len = 0;
             string dataformat = ParseFormat(format, out len);
-            byte[] ret = new byte[GetDataLengthValueFromFormatType(textval.Length,format)];
+            byte[] ret = new byte[Math.Max(0, GetDataLengthValueFromFormatType(textval.Length,format))];
             result = true;
             UInt16 rui16 = 0;
             int ri = 0;
@@ -482,7 +482,9 @@ namespace Norvinia.Data
                             apt = ya.yy.ac();
                         if (bpt.Length < 1)
                             bpt = ya.yy.K();
-                        byte[] ret = StrToByteArray(bsplit[n - 2], ft, datainfo, out result);
+                        bool partResult;
+                        byte[] ret = StrToByteArray(n - 2 < bsplit.Length ? bsplit[n - 2] : string.Empty, ft, datainfo, out partResult);
+                        result = result && partResult;
                         result_array.AddRange(ret);
                     }
                     n++;
@@ -690,7 +692,7 @@ namespace Norvinia.Data
                 }
                 else
                 {
-                    uiTextData = ValueToString(info, binData.ToArray(), info.format);
+                    uiTextData = ValueToString(info, binData.ToArray(), ParseFormat(info.format, out int fmtlen).ToLower());
                 }
                 status = 0;                
             }
