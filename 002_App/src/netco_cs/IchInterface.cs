@@ -109,7 +109,7 @@ namespace netco
 
 
 		private bool _keepListenerRunning = true;
-		protected FileExtInfo _defaultFileExtInfo = null;
+		protected FileExtInfo _defaultFileExtInfo = new FileExtInfo(true, true, "application/octet-stream", true);
 		private static bool _header_names_done = false;
 		private static bool _webProxySilenced = false;
 
@@ -817,8 +817,22 @@ namespace netco
 			{
 				reqId = GetNextRequestId();
 				Trace.Debug("  ------------- listening #" + reqId + "...          " + GetCoreStats());
-				ReqHandlerCtx newReqCtx = new ReqHandlerCtx(listener.GetContext(), reqId);
-				PreprocessIncomingHTTPReq(newReqCtx);
+				ReqHandlerCtx newReqCtx = null;
+				try
+				{
+					newReqCtx = new ReqHandlerCtx(listener.GetContext(), reqId);
+					PreprocessIncomingHTTPReq(newReqCtx);
+				}
+				catch (Exception e)
+				{
+					Interlocked.Increment(ref errorCount);
+					Trace.Error("# " + reqId + " IchIf.LstnIncoming( ). Exception: " + e.Message);
+					if (newReqCtx != null && newReqCtx.context != null)
+						newReqCtx.context.Response.Abort();
+					if (!listener.IsListening)
+						break;
+					continue;
+				}
 				string srcAddr = newReqCtx.ichReq.src;
 				if (srcAddr.Length == 0)
 					srcAddr = "generic";
@@ -999,6 +1013,8 @@ namespace netco
 			while (readSum < total)
 			{
 				rres = req.InputStream.Read(bin, readSum, total - readSum);
+				if (rres <= 0)
+					break;
 				readSum += rres;
 				if (readSum != total)
 				{
@@ -1288,6 +1304,7 @@ namespace netco
 					}
 					else {
 						Trace.Warn(spfx + "FWD msg, but ROUTING DISABLED ( key=routing_enabled  value=false)");
+						SendResponse(ref activePage, "", RespStatus.Forbidden, "text/plain");
 					}
 				}
 			}
@@ -1364,7 +1381,7 @@ namespace netco
 				if (defaultValue != null)
 				{
 					Trace.Debug(logStart + "IchIf.CpyRqHdrFld (set):  " + headerfield + " = " + defaultValue);
-					client.Headers[HttpRequestHeader.ContentType] = defaultValue;
+					client.Headers[headerfield] = defaultValue;
 				}
 				else
 				{
@@ -1538,12 +1555,12 @@ namespace netco
 							streamIsBin = true;
 							if (contentType.IndexOf("json") > 0)
 							{
-								CopyReqHdrField(spfx, req, client, HttpRequestHeader.ContentType.ToString(),
+								CopyReqHdrField(spfx, req, client, "Content-Type",
 								                IchInterface.cAppJsonUtf8);
 							}
 							else
 							{
-								CopyReqHdrField(spfx, req, client, HttpRequestHeader.ContentType.ToString(),
+								CopyReqHdrField(spfx, req, client, "Content-Type",
 								                "application/octet-stream");
 							}
 							RemoveReqHdrField(client, HttpRequestHeader.Expect.ToString());
@@ -1553,12 +1570,12 @@ namespace netco
 							if (urlForm)
 							{
 								Trace.Msg(spfx + "Pass HTML FORM urlencoded - not changing content-type");
-								CopyReqHdrField(spfx, req, client, HttpRequestHeader.ContentType.ToString(),
+								CopyReqHdrField(spfx, req, client, "Content-Type",
 								                "application/x-www-form-urlencoded");
 							}
 							else
 							{
-								CopyReqHdrField(spfx, req, client, HttpRequestHeader.ContentType.ToString(),
+								CopyReqHdrField(spfx, req, client, "Content-Type",
 								                cApplicationJson);
 							}
 							CopyReqHdrField(spfx, req, client, HttpRequestHeader.Expect.ToString(), "");
@@ -1669,6 +1686,8 @@ namespace netco
 						{
 							Interlocked.Increment(ref errorCount);
 							Trace.Error(spfx + "Fwd GET EXCEPTION: " + e.ToString());
+							sendingText = false;
+							SendResponse(ref ichReq, "", RespStatus.InternalServerError, cApplicationJson);
 						}
 					}
 				}
@@ -1712,7 +1731,7 @@ namespace netco
 
 		public RespStatus ExecTrn(ref IchRequest ichReq, string targetAddress, ref string sbody, ref string responseString)
 		{
-			return ExecTrnSynch(ref ichReq, _ichAddress, ichReq.is_sync, ref sbody, ref responseString);
+			return ExecTrnSynch(ref ichReq, targetAddress, ichReq.is_sync, ref sbody, ref responseString);
 		}
 
 		public RespStatus ExecTrnSynch(ref IchRequest ichReq, string targetAddress, bool synch, ref string sbody, ref string responseString)
@@ -1778,6 +1797,7 @@ namespace netco
 				{
 					responseString = "";
 					Trace.Error("IchIf.ExecTrnSynch: HTTP REQ (POST) fails to " + uri + " ExcMsg: " + e.Message);
+					return RespStatus.InternalServerError;
 				}
 
 				Trace.Debug("IchIf.ExecTrnSynch: HTTP REQ (POST) ENDS. Status code " + (int)client.StatusCode + " = " + client.StatusCode);
