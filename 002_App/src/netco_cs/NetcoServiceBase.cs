@@ -249,7 +249,7 @@ namespace netco
                 + DtStarted.ToString("yyyy-MM-dd HH:mm:ss")
                 + "</p><p>Uptime:  "
                 + DateTime.Now.Subtract(DtStarted).TotalHours.ToString("F2") + " h</p>"
-                + "<p>Request-RawUrl: &nbsp;&nbsp;" + args.ichReq.GetRawDetails() + "</p>";
+                + "<p>Request-RawUrl: &nbsp;&nbsp;" + System.Net.WebUtility.HtmlEncode(args.ichReq.GetRawDetails()) + "</p>";
 
             args.responseString += "<p>" + "Dynamically registered: <br>";
             if (null != _ichIf.GetRegistrants())
@@ -274,7 +274,7 @@ namespace netco
                 }
                 else if (args.body.GetLength() > 0)
                 {
-                    args.responseString += "<p>Request-body:--><br>" + args.body + "<br><--end of body<br></p>";
+                    args.responseString += "<p>Request-body:--><br>" + System.Net.WebUtility.HtmlEncode(args.body.GetText()) + "<br><--end of body<br></p>";
                 }
             }
             else
