@@ -86,6 +86,7 @@ namespace netco
             if (jsonMsg.IndexOf("[") == 0)
             {
                 int k = jsonMsg.LastIndexOf("]");
+                if (k < 0) { return false; }
                 jsonMsg = jsonMsg.Substring(1, (k - 1));
                 Norvinia.Diagnostics.Trace.Debug("NotifMsgs:NotifReqFrame.Parse( ) : adj.JSON = " + jsonMsg);
             }
