@@ -168,7 +168,7 @@ namespace Norvinia.Protocol.Nmsg1v2
 			if (opType == TextTransactionItem.trnType.GET
 			    || opType == TextTransactionItem.trnType.PING
 			    || opType == TextTransactionItem.trnType.WINK
-			    || opType == TextTransactionItem.trnType.WINK
+			    || opType == TextTransactionItem.trnType.RESTART
 			    || opType == TextTransactionItem.trnType.IDENTITY
 			    || opType == TextTransactionItem.trnType.VALUE
 			    || opType == TextTransactionItem.trnType.SET) {
@@ -311,7 +311,7 @@ namespace Norvinia.Protocol.Nmsg1v2
 									//  wrappers in the SET data !!
 									addPlainSetReq = true;
 								}
-								if (addPlainSetReq) {
+								if (addPlainSetReq && strTmp != "plain") {
 									bool addSetReqData = true;
 									if (strTmp.IndexOf("array.clear") >= 0) 
 									{ 
