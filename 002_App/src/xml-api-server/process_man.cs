@@ -92,16 +92,17 @@ namespace Norvinia.Protocol
          Norvinia.Diagnostics.Trace.Debug("WorkProcessingThread::Stop() Thread " + GetThreadIndex() + " : Stopping work processing thread - wait for FULL STOP event ...");
          WaitIdle(20);
 
-         if (_th != null)
+         System.Threading.Thread th = _th;
+         if (th != null)
          {
-            Norvinia.Diagnostics.Trace.Debug("WorkProcessingThread::Stop() Thread " + GetThreadIndex() + " : Joining thread current:" + System.Threading.Thread.CurrentThread.ManagedThreadId + " worker:" + _th.ManagedThreadId + ".");
-            if (System.Threading.Thread.CurrentThread.ManagedThreadId != _th.ManagedThreadId)
+            Norvinia.Diagnostics.Trace.Debug("WorkProcessingThread::Stop() Thread " + GetThreadIndex() + " : Joining thread current:" + System.Threading.Thread.CurrentThread.ManagedThreadId + " worker:" + th.ManagedThreadId + ".");
+            if (System.Threading.Thread.CurrentThread.ManagedThreadId != th.ManagedThreadId)
             {
-               _th.Join();
+               th.Join();
             }
             else
             {
-               Norvinia.Diagnostics.Trace.Debug("WorkProcessingThread::Stop() Thread " + GetThreadIndex() + " : Returning current:" + System.Threading.Thread.CurrentThread.ManagedThreadId + " worker:" + _th.ManagedThreadId + " without.");
+               Norvinia.Diagnostics.Trace.Debug("WorkProcessingThread::Stop() Thread " + GetThreadIndex() + " : Returning current:" + System.Threading.Thread.CurrentThread.ManagedThreadId + " worker:" + th.ManagedThreadId + " without.");
             }
          }
          _th = null;
@@ -177,6 +178,7 @@ namespace Norvinia.Protocol
       protected void _internalLoopProcessing()
       {
          Norvinia.Diagnostics.Trace.SetCtx(_name);
+         while (!_enabled && _continue_running) System.Threading.Thread.Sleep(5);
          if ((_workLoopFunction != null) && _enabled)
          {
             _isIdle = false;
