@@ -221,8 +221,13 @@ internal class Program
 
         app.MapMethods("/testc/c/{object}", new[] { "GET", "DELETE" }, ElteRex.Proxy.ProxyEndpoint.HandleAsync);
 
-        app.MapGet("/stop", (IHostApplicationLifetime lifetime) =>
+        app.MapGet("/stop", (HttpContext context, IHostApplicationLifetime lifetime) =>
         {
+            var remoteAddress = context.Connection.RemoteIpAddress;
+            if (remoteAddress == null || !IPAddress.IsLoopback(remoteAddress))
+            {
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
+            }
             // Run in background so HTTP response completes first
             Task.Run(async () =>
             {
