@@ -179,7 +179,7 @@ namespace Norvinia.IO
                 if (len <= 0)
                     break;
                 writer.Write(buf, 0, len);
-            } while (len >= BUFSIZE);
+            } while (len > 0);
 
             srcstream.Close();
             writer.Close();
