@@ -239,7 +239,7 @@ public static class ChangePwd
 
         Trace.Debug(NetcoConsts.ReqIchGuid, "nml update user return status " + unlockStatus + ", device password status " + devicePwdStatus);
 
-        if (devicePwdStatus == ApiMessages.NmlStatusSuccess && updatedUserInfo.username == group)
+        if (unlockStatus == ApiMessages.NmlStatusSuccess && devicePwdStatus == ApiMessages.NmlStatusSuccess && updatedUserInfo.username == group)
         {
             var securesessionid = MakeTrnId(username, oldpassword);
             var complete_user_json = userInfo.ToJSONString(string.Empty);
@@ -270,7 +270,7 @@ public static class ChangePwd
 
     private static async Task<string> GetUserInfo(IHttpClientFactory httpClientFactory, BackendEndpoint backend, NetcoHeaders reqHeaders, string thisService, string nmlBackendHost, string username, CancellationToken ct)
     {
-        var httpRequestData = "username=" + username + "&";
+        var httpRequestData = "username=" + Uri.EscapeDataString(username) + "&";
         var req = $"{backend.Scheme}://{backend.Host}:{backend.Port}/{thisService}?host={nmlBackendHost}&atrn={reqHeaders.atrn}";
             
         Trace.Debug(NetcoConsts.ReqIchGuid, "nml userlist req: " + req);
@@ -294,7 +294,7 @@ public static class ChangePwd
 
     private static async Task<string> SendChangeUserCommand(IHttpClientFactory httpClientFactory, BackendEndpoint backend, NetcoHeaders reqHeaders, string thisService, string nmlBackendHost, string username, string verb, string pass_hash, CancellationToken ct)
     {
-        var httpRequestData = "username=" + username + "&verb=" + verb + "&pass_hash=" + pass_hash + "&";
+        var httpRequestData = "username=" + Uri.EscapeDataString(username) + "&verb=" + verb + "&pass_hash=" + pass_hash + "&";
         var req = $"{backend.Scheme}://{backend.Host}:{backend.Port}/{thisService}?host={nmlBackendHost}&atrn={reqHeaders.atrn}";
 
         Trace.Debug(NetcoConsts.ReqIchGuid, "send change_user " + verb + ", req " + req);
