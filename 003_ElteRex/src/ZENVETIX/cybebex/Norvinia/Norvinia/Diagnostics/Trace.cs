@@ -141,7 +141,7 @@ namespace Norvinia.Diagnostics
 
 		public TextWriterTraceListener(string fileName, string listenerName) : base(listenerName)
 		{ // constructor
-			_filename = fileName;
+			WriterFileName = fileName;
 		} // constructor
 
 
@@ -326,7 +326,7 @@ namespace Norvinia.Diagnostics
 					} while ( tryfileok && charterTruncateAttempts < FILENAME_UNIQUE_ATTEMPTS );
 				} // if
 
-				if ( suggestedFilename != _filename )
+				if ( !string.IsNullOrEmpty(WriterFileName) && suggestedFilename != _filename )
 				{ // if filenames differ
 					if ( W != null )
 					{ // if
