@@ -164,7 +164,7 @@ namespace Norvinia.IO
 				if(t<=0) 
 					break;
 				bw.Write(data,0,t);
-			} while(t>=10*1024);
+			} while(t>0);
 
 			fsSource.Close();
 			bw.Close();
