@@ -119,7 +119,11 @@ namespace Norvinia.Configuration
 				}
 				refitConfigDir = refitConfigDir.Substring(working.Length);
 			}
-			if (refitConfigDir.Length > 0)
+			if (System.IO.Path.IsPathRooted(refitConfigDir))
+			{
+				currentDirName = refitConfigDir;
+			}
+			else if (refitConfigDir.Length > 0)
 			{
 				currentDirName = currentDirName + GetPathSeparator() + refitConfigDir;
 			}
@@ -147,7 +151,7 @@ namespace Norvinia.Configuration
 					{
 						ret = friendlyname;
 					}
-					if (versionhit.Trim().IndexOf(versionNumber.Trim()) == 0)
+					if (ret.Length == 0 && versionhit.Trim().IndexOf(versionNumber.Trim()) == 0)
 					{
 						ret = friendlyname;
 					}
