@@ -41,6 +41,7 @@ namespace Norvinia.IO
             bool first = true;
             foreach (var dir in EnumerateDirsSafe(path))
             {
+               if ((System.IO.File.GetAttributes(dir) & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint) continue;
                if (!first) sb.Append(',');
                BuildJson(dir, sb);    // Samo-volání služeb rekursivity
                first = false;
