@@ -47,6 +47,8 @@ namespace Norvinia.IO
 
                 foreach (var dir in GetDirs(path))
                 {
+                    if ((System.IO.File.GetAttributes(dir) & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint)
+                        continue;
                     if (!first_obj)
                         builder.Append(",");
                     Build(dir, builder);
