@@ -274,7 +274,7 @@ namespace Norvinia.Media
                 pvalueString = FlexSettings.GetWithDefaultValue(parameters, pnameString, "1").ToLower();
                 if (pvalueString == "0" || pvalueString == "none")
                 {
-                    _serialPort.StopBits = StopBits.None;
+                    _serialPort.StopBits = StopBits.One; // SerialPort does not accept StopBits.None
                     foundInTable = true;
                 }
                 else if (pvalueString == "1" || pvalueString == "one")
