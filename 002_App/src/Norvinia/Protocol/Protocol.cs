@@ -208,7 +208,10 @@ namespace Norvinia.Protocol
             int index = -1;
             bool foundCtx = false;
             _datamutex.WaitOne();
-            NorviniaNmsContext ctx = this._unprotectedIterator( (c,ind) =>
+            NorviniaNmsContext ctx = null;
+            try
+            {
+            ctx = this._unprotectedIterator( (c,ind) =>
             {
                 if ( isClientAck && incomingReqID == c.expectedAckReqId )
                 {
@@ -280,8 +283,11 @@ namespace Norvinia.Protocol
                 }
 
             }
-
-            _datamutex.ReleaseMutex();
+            }
+            finally
+            {
+                _datamutex.ReleaseMutex();
+            }
 
             if ( ctx == null )
             {
