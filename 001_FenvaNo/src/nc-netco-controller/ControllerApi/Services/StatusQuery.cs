@@ -17,10 +17,10 @@ public static class StatusQuery
 
         var state = new Dictionary<string, object>
         {
-            ["operation_id"] = http.Request.Query.TryGetValue("operation_id", out var opId) ? opId.ToString() : "notset",
+            ["operation_id"] = http != null && http.Request.Query.TryGetValue("operation_id", out var opId) ? opId.ToString() : "notset",
             ["pid"] = Environment.ProcessId,
             ["state"] = VerbRegistry.GET_STATUS,
-            ["token"] = http.Request.Query.TryGetValue("token", out var tk) ? tk.ToString() : "notset",
+            ["token"] = http != null && http.Request.Query.TryGetValue("token", out var tk) ? tk.ToString() : "notset",
             ["start_json"] = "success",
             ["__transid"] = "notset",
             ["__status"] = "okay",
@@ -33,8 +33,8 @@ public static class StatusQuery
             ["__uptime[secs]"] = Math.Round(AppInfo.Uptime.TotalSeconds, 1),
             ["__startime"] = AppInfo.StartTime.ToString("o"),
             ["__curtime"] = DateTimeOffset.UtcNow.ToString("o"),
-            ["__client_ip"] = http.Items["IP"]?.ToString()
-                              ?? http.Connection.RemoteIpAddress?.ToString()
+            ["__client_ip"] = http?.Items["IP"]?.ToString()
+                              ?? http?.Connection.RemoteIpAddress?.ToString()
                               ?? "localhost",
         };
 
