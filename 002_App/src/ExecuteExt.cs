@@ -378,7 +378,6 @@ namespace Norvinia.Diagnostics
             _userProcess.StartInfo.UseShellExecute = false;
             _userProcess.StartInfo.Arguments = parameters;
             _userProcess.StartInfo.CreateNoWindow = createNoWindow;
-            _userProcess.EnableRaisingEvents = true;
             _userProcess.StartInfo.WorkingDirectory = workingDirectory;
 
             //Trace
@@ -397,6 +396,7 @@ namespace Norvinia.Diagnostics
                 _userProcess.BeginErrorReadLine();
                 // Process exit callback
                 _userProcess.Exited += new System.EventHandler(_onProcessExited);
+                _userProcess.EnableRaisingEvents = true;
                 bret = true;
             }
             catch (System.Exception exc) {
@@ -410,7 +410,6 @@ namespace Norvinia.Diagnostics
             if (bret) {
                 _stopTime = DateTime.Now;
                 _startTime = _stopTime;
-                _extProcessRunning = true;
                 Norvinia.Diagnostics.Trace.Info("ExecuteExt: Process started OK");
             }
 
