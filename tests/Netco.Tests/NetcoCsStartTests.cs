@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using Norvinia.Configuration;
@@ -137,21 +138,38 @@ public class NetcoCsStartTests
         using var target = new HttpListener();
         target.Prefixes.Add($"http://127.0.0.1:{port}/");
         target.Start();
+        var contentTypes = new List<string>();
         var served = Task.Run(async () =>
         {
-            var ctx = await target.GetContextAsync();
-            string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-            byte[] answer = Encoding.UTF8.GetBytes("target got " + ctx.Request.Url.PathAndQuery + " " + body);
-            ctx.Response.ContentType = "text/plain";
-            ctx.Response.OutputStream.Write(answer);
-            ctx.Response.Close();
+            for (int i = 0; i < 2; i++)
+            {
+                var ctx = await target.GetContextAsync();
+                contentTypes.Add(ctx.Request.ContentType);
+                string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
+                byte[] answer = Encoding.UTF8.GetBytes("target got " + ctx.Request.Url.PathAndQuery + " " + body);
+                ctx.Response.ContentType = "text/plain";
+                ctx.Response.OutputStream.Write(answer);
+                ctx.Response.Close();
+            }
         });
         using var host = StartCs("--routing_enabled", "true",
-            "--dev_0_remap_dst", $"http://127.0.0.1:{port}/msg.cgi?src={{!origsrc!}}&dst={{!origdst!}}");
+            "--dev_0_remap_dst", $"http://127.0.0.1:{port}/msg.cgi?src={{!origsrc!}}&dst={{!origdst!}}",
+            "--dev_1_remap_dst", $"http://127.0.0.1:{ProgramHost.FreePort()}/page.html");
         var resp = await host.Http.PostAsync("/msg.cgi?src=a&dst=dev_0", new StringContent("hello device"));
-        await served;
         Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
         Assert.Equal("target got /msg.cgi?src=a&dst=dev_0 hello device", await resp.Content.ReadAsStringAsync());
+
+        // a text post keeps its content type; a failed forward is an error, not an empty 200
+        var text = new StringContent("plain");
+        text.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
+        Assert.Equal(HttpStatusCode.OK, (await host.Http.PostAsync("/msg.cgi?src=a&dst=dev_0", text)).StatusCode);
+        await served;
+        Assert.Equal("text/plain", contentTypes[1]);
+        Assert.Equal(HttpStatusCode.InternalServerError, (await host.Http.GetAsync("/msg.cgi?src=a&dst=dev_1")).StatusCode);
+
+        // without routing, a raw url that maps elsewhere is refused at once
+        using var closed = StartCs("--rawhttp_page", $"url:http://127.0.0.1:{port}/x");
+        Assert.Equal(HttpStatusCode.Forbidden, (await closed.Http.GetAsync("/page")).StatusCode);
     }
 
     [Fact]
