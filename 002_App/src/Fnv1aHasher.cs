@@ -13,7 +13,7 @@ namespace App.Contracts
                 int i = 0;
                 while (i < text.Length)
                 {
-                    hash = ((uint)text[index] ^ hash) * 16777619u;
+                    hash = (text[index] ^ hash) * 16777619u;
                     index = ++i;
                 }
             }

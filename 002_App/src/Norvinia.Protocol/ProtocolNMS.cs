@@ -512,7 +512,7 @@ namespace Norvinia.Protocol
 			_InternalTrnList.Add(tiIn);
 
 			while(_InternalTrnList.Count > 0) {
-				tItem = (TransactionItem) _InternalTrnList[0];
+				tItem = _InternalTrnList[0];
 				_InternalTrnList.RemoveAt(0);
 				if(tItem.GetTransactionItemType() == TransactionItem.trnType.REQUEST) {
 					Trace.Debug("ProtNms.ETrI v " + GetMediaTraceName() + " sending DOWNSTRM REQ jobId=" + iJobId);

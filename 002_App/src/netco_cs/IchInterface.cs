@@ -905,7 +905,7 @@ namespace netco
 							hdrstr += val;
 							first = false;
 						}
-						Trace.Msg(prefix + "   " + delim + string.Format("{0,-17}", (object) key) + ": " + hdrstr);
+						Trace.Msg(prefix + "   " + delim + string.Format("{0,-17}", key) + ": " + hdrstr);
 					}
 				}
 			}
@@ -1074,7 +1074,7 @@ namespace netco
 			          " @" + _processName + " REQ header dump:");
 			DisplayWebHeaderCollection(reqCtx, context.Request.Headers, true);
 
-			if ((object) context.Request.InputStream != Stream.Null)
+			if (context.Request.InputStream != Stream.Null)
 			{
 				Interlocked.Increment(ref bodyCount);
 
@@ -1984,7 +1984,7 @@ namespace netco
 					}
 				}
 
-				response.ContentLength64 = (long)bufferLength;
+				response.ContentLength64 = bufferLength;
 				if (Trace.IsEnabled(Trace.Type.App))
 				{
 					if (!textMime)

@@ -187,7 +187,7 @@ namespace Norvinia.Protocol.Transaction
           
          public Int32 Length
          {
-            get {return (Int32)Data.Count;}
+            get {return Data.Count;}
          }
 
 
@@ -309,7 +309,7 @@ namespace Norvinia.Protocol.Transaction
             
             public BinaryDataAtom GetAt(int index)
             {
-               if (index < (int)this.Count)
+               if (index < this.Count)
                {
                   return this.List[index];
                }

@@ -212,7 +212,7 @@ namespace Norvinia.Data.Nms1
     #region NMSIDModel
     public class NMSIDModel
     {
-        NMSIDInfoDesc _unknownDesc = new NMSIDInfoDesc((NMSValueID)(ushort)0, 
+        NMSIDInfoDesc _unknownDesc = new NMSIDInfoDesc((NMSValueID)0, 
             NMSParameter.ParameterType.NONE, 
             NMSIDInfoDesc.ValueMainType.DYNAMIC, "Unknown value type.", false, false, null);
 

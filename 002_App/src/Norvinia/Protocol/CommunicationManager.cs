@@ -340,7 +340,7 @@ namespace Norvinia.Protocol
             // check all opened networks  
             if (_dNetworkConnection.ContainsKey(uniqueNetworkId))
             {
-                return (NetworkConnection)_dNetworkConnection[uniqueNetworkId];
+                return _dNetworkConnection[uniqueNetworkId];
             }
             else
             {
@@ -349,7 +349,7 @@ namespace Norvinia.Protocol
                 {
                     if (network.ToLower().IndexOf(entry.Value.GetMedia().GetUniqueConnectionId().ToLower()) >= 0)
                     {
-                        NetworkConnection n = (NetworkConnection)entry.Value;
+                        NetworkConnection n = entry.Value;
                         return n;
                     }
                 }
@@ -371,7 +371,7 @@ namespace Norvinia.Protocol
                 // Iterate through all open networks  
                 foreach (KeyValuePair<string, NetworkConnection> entry in _dNetworkConnection)
                 {
-                    lista.Add((NetworkConnection)entry.Value);
+                    lista.Add(entry.Value);
                 }
             }
             return lista;
@@ -534,7 +534,7 @@ namespace Norvinia.Protocol
                     // search with exact match
                     if (_dNetworkConnection.ContainsKey(uniqueNetworkId))
                     {
-                        retNet = (NetworkConnection)_dNetworkConnection[uniqueNetworkId];  // OK
+                        retNet = _dNetworkConnection[uniqueNetworkId];  // OK
                     }
                     else
                     {
@@ -546,7 +546,7 @@ namespace Norvinia.Protocol
                             if (retNet == null &&
                                 uniqueNetworkId.ToLower().IndexOf(entry.Value.GetMedia().GetUniqueConnectionId().ToLower()) >= 0)
                             {
-                                retNet = (NetworkConnection)entry.Value;
+                                retNet = entry.Value;
                             }
                         }
                     }

@@ -80,7 +80,7 @@ namespace Norvinia.Media
                 workconn.IndexOf(".") == 2 ||
                 workconn.IndexOf(".") == 3)
             {
-                if (_getOccurences(workconn, ".") == (int)3)
+                if (_getOccurences(workconn, ".") == 3)
                 {
                     // if IPV4 is present
                     // if port is specified, then change ":9999" to ",port=9999"
@@ -125,10 +125,10 @@ namespace Norvinia.Media
                 }
                 
                 // check if IPv4 or DNS
-                if (_getOccurences(ip, ".") < (int)3 &&
-                    _getOccurences(ip, " ") == (int)0 &&
-                    _getOccurences(ip, ",") == (int)0 &&
-                    _getOccurences(ip, "=") == (int)0 &&
+                if (_getOccurences(ip, ".") < 3 &&
+                    _getOccurences(ip, " ") == 0 &&
+                    _getOccurences(ip, ",") == 0 &&
+                    _getOccurences(ip, "=") == 0 &&
                     iport > 0 && iport < 65535)
                 {
                     // if IPV4 or DNS

@@ -285,7 +285,7 @@ namespace Norvinia.Media
                                 if (c == 1)
                                 {
                                     // send one byte
-                                    c = (int)(buffer[0]);
+                                    c = buffer[0];
                                 }
                                 else
                                 {
@@ -366,7 +366,7 @@ namespace Norvinia.Media
         {
             string conn = "sockettcp:" + FlexSettings.GetWithDefaultValue(parameters, "ip", "127.0.0.1") + ":";
             string devPort = FlexSettings.GetWithDefaultValue(parameters, "port", cDefaultPort.ToString());
-            UInt16 iPort = FlexSettings.GetWithDefaultValue(devPort, (UInt16)cDefaultPort);
+            UInt16 iPort = FlexSettings.GetWithDefaultValue(devPort, cDefaultPort);
             conn += iPort.ToString();
             return conn;
         }

@@ -373,7 +373,7 @@ namespace Norvinia.Protocol.Nmsg1v2
 							    rout.Reverse();
 							    NMSCommandValue cmdValue = new NMSCommandValue((NMSValueID)bda.DataId, bda.Data.ToArray());
 							    NMSContent content = new NMSContent(rout, cmdValue);
-							    tri = new NMSResponse((Request)req, content);
+							    tri = new NMSResponse(req, content);
 							    break;
 						    
 							default: 

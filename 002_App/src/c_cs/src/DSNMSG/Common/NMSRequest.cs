@@ -198,7 +198,7 @@ public class NMSRequest : Norvinia.Protocol.Transaction.Request
             case NMSCommand.commandType.VALUE:
                 return(((NMSCommandValue)_command).ValueID) ;
         }
-        return (Norvinia.Data.Nms1.NMSValueID)(ushort)0 ;
+        return (Norvinia.Data.Nms1.NMSValueID)0 ;
     }
 
     public NMSAddress GetSourceDevice()

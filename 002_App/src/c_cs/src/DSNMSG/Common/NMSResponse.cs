@@ -69,13 +69,13 @@ public class NMSResponse : Norvinia.Protocol.Transaction.Response
 
     public NMSAddress GetSourceDevice()
     {
-        if ( _responses.Count == 0 )	{ return new NMSAddress((ushort)0) ; }
+        if ( _responses.Count == 0 )	{ return new NMSAddress(0) ; }
         return _responses[0].RoutingData.Source;
     }
     
     public NMSAddress GetDestinationDevice()
     {
-        if ( _responses.Count == 0 )	{ return new NMSAddress((ushort)0) ; }
+        if ( _responses.Count == 0 )	{ return new NMSAddress(0) ; }
         return _responses[0].RoutingData.Destination;
     }
 
@@ -85,7 +85,7 @@ public class NMSResponse : Norvinia.Protocol.Transaction.Response
         {
             return (((NMSCommandValue)_responses[0].Command).ValueID) ;
         }
-        return (Norvinia.Data.Nms1.NMSValueID)(ushort)0 ;
+        return (Norvinia.Data.Nms1.NMSValueID)0 ;
     }
 
     private string responses()

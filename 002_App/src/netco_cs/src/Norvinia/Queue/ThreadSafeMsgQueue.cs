@@ -225,7 +225,7 @@ namespace Norvinia.Queue
 
 				catch (Exception ex)
 				{
-					IntOnItemProcessingException(new ThreadSafeMsgQueueExceptionEventArgs(ex, (object)queueItem) );
+					IntOnItemProcessingException(new ThreadSafeMsgQueueExceptionEventArgs(ex, queueItem) );
 				}
 			}
 

@@ -70,7 +70,7 @@ namespace Norvinia.Data.Nms1
 
             // convert text to modem format
             List<TransactionItem> transList = _netConnection.TranslateTextTransaction(requestItem);
-            nmsTrans = (TransactionItem)transList[0];
+            nmsTrans = transList[0];
 
             _netConnection.ExecJobSynch(nmsTrans);
 
