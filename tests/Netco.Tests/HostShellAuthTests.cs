@@ -47,8 +47,8 @@ public class HostShellAuthTests
     static ProgramHost StartHostShell(params string[] extraArgs)
     {
         var host = new ProgramHost();
-        File.Copy(Path.Combine(ProgramHost.Root, "003_ElteRex", "HostShell.appsettings.json"), Path.Combine(host.WorkDir, "HostShell.appsettings.json"));
-        return host.Start(ProgramHost.Dll("003_ElteRex", "HostShell"),
+        File.Copy(Path.Combine(ProgramHost.Root, "ElteRex", "HostShell.appsettings.json"), Path.Combine(host.WorkDir, "HostShell.appsettings.json"));
+        return host.Start(ProgramHost.Dll("ElteRex", "HostShell"),
             new[] { "--cwd", host.WorkDir, "--Kestrel:Endpoints:Http:Url", $"http://127.0.0.1:{host.Port}" }.Concat(extraArgs));
     }
 

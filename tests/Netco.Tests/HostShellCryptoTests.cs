@@ -14,8 +14,8 @@ public class HostShellCryptoRouteTests
     static ProgramHost StartHostShell()
     {
         var host = new ProgramHost();
-        File.Copy(Path.Combine(ProgramHost.Root, "003_ElteRex", "HostShell.appsettings.json"), Path.Combine(host.WorkDir, "HostShell.appsettings.json"));
-        return host.Start(ProgramHost.Dll("003_ElteRex", "HostShell"),
+        File.Copy(Path.Combine(ProgramHost.Root, "ElteRex", "HostShell.appsettings.json"), Path.Combine(host.WorkDir, "HostShell.appsettings.json"));
+        return host.Start(ProgramHost.Dll("ElteRex", "HostShell"),
             new[] { "--cwd", host.WorkDir, "--Kestrel:Endpoints:Http:Url", $"http://127.0.0.1:{host.Port}" });
     }
 

@@ -10,7 +10,7 @@ namespace Netco.Tests;
 /// </summary>
 public class NetcoCsDeviceRequestTests
 {
-    static readonly string CsDll = ProgramHost.Dll("002_App", "netco_cs");
+    static readonly string CsDll = ProgramHost.Dll("App", "netco_cs");
 
     internal static ProgramHost StartCs(params string[] extra) => NetcoCsStartTests.StartCs(new ProgramHost(), CsDll, extra);
 

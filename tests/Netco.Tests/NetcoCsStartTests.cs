@@ -8,7 +8,7 @@ namespace Netco.Tests;
 
 public class NetcoCsStartTests
 {
-    static readonly string CsDll = ProgramHost.Dll("002_App", "netco_cs");
+    static readonly string CsDll = ProgramHost.Dll("App", "netco_cs");
 
     static ProgramHost StartCs(params string[] extra) => StartCs(new ProgramHost(), CsDll, extra);
 

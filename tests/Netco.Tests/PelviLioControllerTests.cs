@@ -20,7 +20,7 @@ public class PelviLioControllerTests
         Directory.CreateDirectory(W(host, "pkg"));
         File.WriteAllText(W(host, "pkg/package_config.json"), "{\"name\": \"demo\",\n \"version\": 1}\n");
         File.WriteAllText(W(host, "pkg/data.txt"), "one");
-        File.Copy(Path.Combine(ProgramHost.Root, "001_FenvaNo", "PelviLio.appsettings.json"), W(host, "PelviLio.appsettings.json"));
+        File.Copy(Path.Combine(ProgramHost.Root, "FenvaNo", "PelviLio.appsettings.json"), W(host, "PelviLio.appsettings.json"));
         var keys = new Dictionary<string, string>
         {
             ["ControllerTargetPath"] = W(host, "pkg/package_config.json"),
@@ -37,7 +37,7 @@ public class PelviLioControllerTests
         };
         var args = new List<string> { "--cwd", host.WorkDir, "--Kestrel:Endpoints:Http:Url", $"http://127.0.0.1:{host.Port}" };
         foreach (var kv in keys) args.AddRange(new[] { "--ThisService:" + kv.Key, kv.Value });
-        return host.Start(ProgramHost.Dll("001_FenvaNo", "PelviLio"), args,
+        return host.Start(ProgramHost.Dll("FenvaNo", "PelviLio"), args,
             env: new Dictionary<string, string> { ["ComSpec"] = Path.Combine(Stubs, "cmd") });
     }
 

@@ -7,8 +7,8 @@ public class PelviLioStartTests
     static ProgramHost StartPelviLio()
     {
         var host = new ProgramHost();
-        File.Copy(Path.Combine(ProgramHost.Root, "001_FenvaNo", "PelviLio.appsettings.json"), Path.Combine(host.WorkDir, "PelviLio.appsettings.json"));
-        return host.Start(ProgramHost.Dll("001_FenvaNo", "PelviLio"),
+        File.Copy(Path.Combine(ProgramHost.Root, "FenvaNo", "PelviLio.appsettings.json"), Path.Combine(host.WorkDir, "PelviLio.appsettings.json"));
+        return host.Start(ProgramHost.Dll("FenvaNo", "PelviLio"),
             new[] { "--cwd", host.WorkDir, "--Kestrel:Endpoints:Http:Url", $"http://127.0.0.1:{host.Port}" });
     }
 
