@@ -442,6 +442,8 @@ namespace Norvinia.Diagnostics
 
         protected void _onProcessExited(object sender, System.EventArgs e)
         {
+            try { this.process.WaitForExit(); }
+            catch (Exception) {  /** suppress */   }
             syncProcessPending = false;
             this._processExitTimeUTC = System.DateTime.Now;
             Trace.Info("Process finished in " + this.GetRunTime().TotalMilliseconds.ToString("G10") + " ms.");
