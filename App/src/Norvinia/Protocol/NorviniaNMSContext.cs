@@ -266,9 +266,9 @@ namespace Norvinia.Protocol
          Diagnostics.Trace.Debug("NorviniaCloudioContext::WaitForReply() WaitFor:" + _nmsReqId);
          _aTimer.Stop();
          _aTimer.Interval = timeOutMs;
-         _waitingResp = true;
+         lock (_replyLock) _waitingResp = !_transactionClosed;
          _aTimer.Start();
-         _aTimer.Enabled = true;
+         _aTimer.Enabled = _waitingResp;
          System.DateTime dt0 = System.DateTime.Now;
          System.DateTime dt1 = dt0;
          while (_waitingResp && !abortTransaction)
