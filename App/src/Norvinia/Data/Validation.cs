@@ -198,6 +198,8 @@ namespace Norvinia.Data
                     status = rx.IsMatch(val);
                     break;
                 case "id":
+                case "i":
+                case "d":
                     rx = new System.Text.RegularExpressions.Regex(@"^-?\d+(\.\d+)?$");
                     status = rx.IsMatch(val);
                     break;
@@ -385,6 +387,8 @@ namespace Norvinia.Data
                         status = true;
                     break;
                 case "id":
+                case "i":
+                case "d":
                      if (LinearFunc.ParseDouble(val.Trim(), 0) >= LinearFunc.ParseDouble(min.Trim(), 0) && LinearFunc.ParseDouble(val.Trim(), 0) <= LinearFunc.ParseDouble(max.Trim(), 0))
                         status = true;                    
                     break;
