@@ -295,11 +295,17 @@ namespace Norvinia.Data
                     ret[0] = Convert.ToByte(TypeConverter.FlexParseBoolean(textval));
                     break;
                 case var _ when dataformat == ya.yy.uz():
-                case var _ when dataformat == ya.yy.VN():
                 case var _ when dataformat == ya.yy.CI():
+                case var _ when dataformat == ya.yy.VE():
+                    rui16 = TypeConverter.StrictParseUint16(textval, out result);
+                    if (rui16 > byte.MaxValue)
+                        result = false;
+                    else
+                        ret[0] = (byte)rui16;
+                    break;
+                case var _ when dataformat == ya.yy.VN():
                 case var _ when dataformat == ya.yy.Vd():
                 case var _ when dataformat == ya.yy.Qx():
-                case var _ when dataformat == ya.yy.VE():
                 case var _ when dataformat == ya.yy.Ve():
                     ri = TypeConverter.StrictParseSint8(textval, out result);
                     if(ya.yy.Vp().IndexOf(dataformat+ya.yy.BC()) > -1)
@@ -307,7 +313,7 @@ namespace Norvinia.Data
                         ret = ByteConverter.ToNetDataInt8((short)ri);
                         break;
                     }
-                    ret[0] = Convert.ToByte(ri);
+                    ret[0] = unchecked((byte)(sbyte)ri);
                     break;
                 case "w":
                 case var _ when dataformat == ya.yy.Va():
