@@ -428,11 +428,13 @@ namespace Norvinia.Data
                     break;
                 case var _ when appendingStr == ya.yy.VS():
                 case var _ when appendingStr == ya.yy.Vm():
+                case var _ when appendingStr == ya.yy.QY():
                     dlen = 2;
                     result = ValueToString(datainfo, SubBytes(data, startindex, dlen), custFmt.ToLower());
                     break;
                 case var _ when appendingStr == ya.yy.Vf():
                 case var _ when appendingStr == ya.yy.Vk():
+                case var _ when appendingStr == ya.yy.Qy():
                     dlen = 4;
                     result = ValueToString(datainfo, SubBytes(data, startindex, dlen), custFmt.ToLower());
                     break;
